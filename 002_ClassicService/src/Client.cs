@@ -69,14 +69,6 @@ namespace ClassicService
 		public const int BIG_BUFFER_SIZE = 8192;
 
 
-		//  ----------------
-		//  The VssWrapper.dll function declarations
-		//  ----------------
-		[DllImport("VssWrapper.dll", EntryPoint="#1", SetLastError=false)]
-		static extern SourceSafeTypeLib.IVSSVersion GetVersionInfo(SourceSafeTypeLib.IVSSItem item);
-		[DllImport("VssWrapper.dll", EntryPoint="#2", SetLastError=false,CharSet = CharSet.Ansi)]
-		static extern IntPtr RecurseProjectTree(SourceSafeTypeLib.IVSSItem pIProject);
-
 		// synchronization for getting project rights
 		static Object _syncGetProjRights = new Object();
 		// synchronization for getting project tree
@@ -897,11 +889,11 @@ namespace ClassicService
 				throw new ServerException( 401, strProject );
 			
 			string strTreeData = "";
-			IntPtr inStr;
+			StringBuilder sbTree = new StringBuilder();
 			lock( _syncGetProjTree )
 			{
-				inStr = RecurseProjectTree(project);
-				strTreeData = Marshal.PtrToStringAnsi(inStr);
+				ServerUtil.RecurseProject(project, sbTree);
+				strTreeData = sbTree.ToString();
 			}
 
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
@@ -966,7 +958,7 @@ namespace ClassicService
 					{
 						//Try to check the date of the file
 						
-						version = Client.GetVersionInfo(item);
+						version = ServerUtil.GetVersionInfo(item);
 						if (version == null)
 						{
 							old_file_version = true;
@@ -1343,7 +1335,7 @@ namespace ClassicService
 				if (ignoreRemoteDates == false)
 				{
 					//Get File Version
-					SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(added);
+					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(added);
 					if (version == null)
 					{
 						messageOut.RemoveAllHeaders();
@@ -2109,7 +2101,7 @@ namespace ClassicService
 				//  add on a date for the file...
 				if (bIgnoreRemoteDates == false)
 				{
-					SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(item);
+					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(item);
 					Log.Message(TraceLevel.Verbose, "{0}: Version information obtained for {1}", this._sessionID, strFullpath);
 					if (version == null)
 					{
@@ -2731,7 +2723,7 @@ namespace ClassicService
 			if (ignoreRemoteDates == false)
 			{
 				//Get new version date
-				SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(item);
+				SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(item);
 				if (version == null)
 				{
 					messageOut.RemoveAllHeaders();
@@ -3308,7 +3300,7 @@ Headers
                 }
 				try
 				{
-					SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(item);
+					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(item);
 					messageOut.AddHeader( new ProtocolHeader( "Version", version.VersionNumber.ToString() ) );
 					messageOut.AddHeader( new ProtocolHeader( "Date", ServerUtil.ConvertDate( version.Date ) ) );
 				}
@@ -3441,7 +3433,7 @@ Headers
 				
 				if (bIgnoreRemoteDates == false)
 				{
-					SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(itemToPin);
+					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(itemToPin);
 					messageOut.AddHeader( new ProtocolHeader( "Date", ServerUtil.ConvertDate( version.Date ) ) );
 				}
 				messageOut.Number = 300;
@@ -3498,7 +3490,7 @@ Headers
 				
 				if (bIgnoreRemoteDates == false)
 				{
-					SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(itemToPin);
+					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(itemToPin);
 					messageOut.AddHeader( new ProtocolHeader( "Date", ServerUtil.ConvertDate( version.Date ) ) );
 				}
 				messageOut.Number = 300;
@@ -4166,7 +4158,7 @@ Headers
 				{
 					if( !bIsDeleted )
 					{
-						version = Client.GetVersionInfo(file);
+						version = ServerUtil.GetVersionInfo(file);
 						if (version != null)
 						{
 							dtModified = version.Date;
@@ -4318,7 +4310,7 @@ Headers
 			
 			if (ignoreRemoteDates == false)
 			{
-				SourceSafeTypeLib.IVSSVersion version = Client.GetVersionInfo(file);
+				SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(file);
 				Log.Message(TraceLevel.Verbose, "{0}: Version information obtained: {1}", this._sessionID, strFile);
 				if (version == null)
 				{

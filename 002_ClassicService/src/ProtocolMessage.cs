@@ -580,7 +580,7 @@ namespace ClassicService
             }
 
             StringBuilder   builder = new StringBuilder(_number.ToString());
-            builder.Append(Environment.NewLine);
+            builder.Append("\r\n");
             if (_headers.Count > 0)
             {
                 foreach(ProtocolHeader header in _headers)
@@ -588,10 +588,10 @@ namespace ClassicService
                     builder.Append(header.Name);
                     builder.Append(":");
                     builder.Append(header.Value);
-                    builder.Append(Environment.NewLine);
+                    builder.Append("\r\n");
                 }
             }
-            builder.Append(Environment.NewLine);
+            builder.Append("\r\n");
 
             return builder.ToString();
         }
