@@ -4305,6 +4305,8 @@ Headers
 			messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			messageOut.AddHeader( new ProtocolHeader( "Version", file.VersionNumber.ToString() ) );
+			if( strChecksum.Length > 0 )
+				messageOut.AddHeader( new ProtocolHeader( "Send-Checksum", strChecksum ) );
 			
 			this.AddCheckoutHeaders(messageIn, messageOut, file);
 			
