@@ -3020,7 +3020,7 @@ Headers
 						if( extraPathLen != 0 )
 						{
 							strDirectory += strProject.Substring( currentMapping.Project.Length );
-							strDirectory  = strDirectory.Replace( '/', '\\' );
+							strDirectory  = strDirectory.Replace( '/', Path.DirectorySeparatorChar );
 						}
 
 						if( strFile == null )
@@ -3119,7 +3119,7 @@ Headers
 				SourceSafeTypeLib.IVSSItem item = items[i];
 				if( item.Type == (int)SourceSafeTypeLib.VSSItemType.VSSITEM_PROJECT )
 				{
-					String newDir  = strDir + @"\";
+					String newDir  = strDir + Path.DirectorySeparatorChar;
 					newDir		  += item.Name;
 					
 					this.DeployProject( messageIn, 
