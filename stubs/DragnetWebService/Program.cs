@@ -165,6 +165,9 @@ namespace DragnetWebService
 
 				case "UpdateItemsFromSCC":
 					XmlSerializer commentSerializer = new XmlSerializer(typeof(MantisItemComment), new XmlRootAttribute("comment") { Namespace = Ns });
+					MantisItemComment comment = (MantisItemComment)commentSerializer.Deserialize(new XmlNodeReader(call.SelectSingleNode("d:comment", names)));
+					comment.UserLogin = login;
+					comment.Posted = DateTime.Now;
 					bool resolve = XmlConvert.ToBoolean(Arg(call, names, "bResolve"));
 					w.WriteStartElement("UpdateItemsFromSCCResult", Ns);
 					foreach (XmlNode id in call.SelectNodes("d:itemIDs/d:int", names))
@@ -173,9 +176,6 @@ namespace DragnetWebService
 						{
 							if (item.ID != XmlConvert.ToInt32(id.InnerText))
 								continue;
-							MantisItemComment comment = (MantisItemComment)commentSerializer.Deserialize(new XmlNodeReader(call.SelectSingleNode("d:comment", names)));
-							comment.UserLogin = login;
-							comment.Posted = DateTime.Now;
 							List<MantisItemComment> comments = new List<MantisItemComment>(item.Comments ?? new MantisItemComment[0]);
 							comments.Add(comment);
 							item.Comments = comments.ToArray();
