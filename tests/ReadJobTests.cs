@@ -158,6 +158,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GetProjectAtALabelSendsTheLabelledVersions()
+		{
+			using (SosClient client = _server.Login(_server.NewDatabase()))
+			{
+				client.CreateProject("$/lab");
+				client.CreateProject("$/lab/sub");
+				client.AddFile("$/lab/sub", "run.bat", "r1");
+				client.AddFile("$/lab", "cfg.ini", "level=1");
+				Assert.Equal(300, client.Request(109, "Project", "$/lab", "Label", "L1").Number);
+				client.Checkin("$/lab/sub", "run.bat", "r2");
+				client.Checkin("$/lab", "cfg.ini", "level=2");
+				client.AddFile("$/lab", "new.txt", "added after L1");
+
+				client.Send(111, null, "Project", "$/lab", "Label", "L1", "Recursive", "yes");
+				Reply run = client.Read();
+				Assert.Equal(new string[] { "$/lab/sub", "run.bat", "r1" }, new string[] { run["Project"], run["File"], run.Text });
+				Reply cfg = client.Read();
+				Assert.Equal(new string[] { "$/lab", "cfg.ini", "level=1" }, new string[] { cfg["Project"], cfg["File"], cfg.Text });
+				Assert.Equal(300, client.Read().Number);
+			}
+		}
+
+		[Fact]
 		public void FileHistoryListsVersionsUsersCommentsAndLabels()
 		{
 			using (SosClient client = _server.Login(_server.NewDatabase()))

@@ -162,6 +162,8 @@ namespace SourceSafeTypeLib
 		internal List<Entry> History;
 		internal FileData File;
 		internal int Pin;
+		// The Seq of the parent's history entry that added, shared or moved this item there.
+		internal long Added;
 
 		internal static Node NewProject(string name, Node parent)
 		{

@@ -14,6 +14,9 @@ namespace SourceSafeTypeLib
 		private VSSDatabaseClass _db;
 		private Node _node;
 		private int _version;
+		// For a project got at a version, and its sub-projects: the point of history (an
+		// Entry.Seq) that get_Items lists the children at; 0 lists them as they are now.
+		private long _at;
 
 		internal VSSItemClass(VSSDatabaseClass db, Node node, int version)
 		{
@@ -44,9 +47,11 @@ namespace SourceSafeTypeLib
 				throw VSSDatabaseClass.Error(VSSDatabaseClass.NotFound, _node.Spec + " is not a project");
 		}
 
-		private void AddHistory(Node project, string comment, string action)
+		private Entry AddHistory(Node project, string comment, string action)
 		{
-			project.History.Add(Store.NewEntry(project.History.Count + 1, _db.Username, comment, action));
+			Entry e = Store.NewEntry(project.History.Count + 1, _db.Username, comment, action);
+			project.History.Add(e);
+			return e;
 		}
 
 		private void RequireFreeName(Node project, string name)
@@ -265,11 +270,27 @@ namespace SourceSafeTypeLib
 				List<object> list = new List<object>();
 				foreach (Node child in _node.Children)
 				{
-					if (IncludeDeleted || !child.Deleted)
-						list.Add(new VSSItemClass(_db, child, -1));
+					if ((IncludeDeleted || !child.Deleted) && child.Added <= (_at > 0 ? _at : long.MaxValue))
+						list.Add(_at > 0 ? ItemAt(child) : new VSSItemClass(_db, child, -1));
 				}
 				return new VSSCollection(list);
 			}
+		}
+
+		/// <summary>
+		/// A child as it was at _at: a file at its last version by then, a project at that point.
+		/// </summary>
+		private VSSItemClass ItemAt(Node child)
+		{
+			int number = 0;
+			foreach (Entry e in child.IsProject ? child.History : child.File.Versions)
+			{
+				if (e.Seq <= _at)
+					number = e.Number;
+			}
+			VSSItemClass item = new VSSItemClass(_db, child, number);
+			item._at = _at;
+			return item;
 		}
 
 		/// <summary>
@@ -323,7 +344,10 @@ namespace SourceSafeTypeLib
 				}
 				if (number < 0 || number > entries.Count || (number == 0 && _node.IsProject))
 					throw VSSDatabaseClass.Error(VSSDatabaseClass.BadVersion, "No version " + Version + " of " + _node.Spec);
-				return new VSSItemClass(_db, _node, number);
+				VSSItemClass item = new VSSItemClass(_db, _node, number);
+				if (_node.IsProject)
+					item._at = entries[number - 1].Seq;
+				return item;
 			}
 		}
 
@@ -443,7 +467,7 @@ namespace SourceSafeTypeLib
 				VSSItemClass added = new VSSItemClass(_db, node, -1);
 				added.NewVersion(added.ToStore(data, iFlags, node.File.Binary), Comment, "Created", Local, iFlags);
 				_node.Children.Add(node);
-				AddHistory(_node, Comment, "Added " + name);
+				node.Added = AddHistory(_node, Comment, "Added " + name).Seq;
 				if (Has(iFlags, VSSFlags.VSSFLAG_KEEPYES))
 					added.AddCheckout(Comment);
 				return added;
@@ -459,7 +483,7 @@ namespace SourceSafeTypeLib
 				Node node = Node.NewProject(Name, _node);
 				_node.Children.Add(node);
 				AddHistory(node, Comment, "Created");
-				AddHistory(_node, Comment, "Added " + Name);
+				node.Added = AddHistory(_node, Comment, "Added " + Name).Seq;
 				return new VSSItemClass(_db, node, -1);
 			}
 		}
@@ -514,7 +538,7 @@ namespace SourceSafeTypeLib
 				link.File = file.File;
 				file.File.Links.Add(link);
 				_node.Children.Add(link);
-				AddHistory(_node, Comment, "Shared " + file.Spec);
+				link.Added = AddHistory(_node, Comment, "Shared " + file.Spec).Seq;
 			}
 		}
 
@@ -555,7 +579,7 @@ namespace SourceSafeTypeLib
 				AddHistory(_node.Parent, "", "Moved " + _node.Name + " to " + target.Spec);
 				_node.Parent = target;
 				target.Children.Add(_node);
-				AddHistory(target, "", "Moved " + from + " here");
+				_node.Added = AddHistory(target, "", "Moved " + from + " here").Seq;
 			}
 		}
 
