@@ -66,46 +66,89 @@ namespace Tests
 	{
 		private static Process Start(string dir, params string[] settings)
 		{
-			File.WriteAllLines(Path.Combine(dir, "sossvr.prp"), settings);
-			File.WriteAllLines(Path.Combine(dir, "srcsafe.ini"), new string[] { "[Users]", "admin = admin" });
+			WriteSettings(dir, settings);
 			return TestPaths.StartMono(dir, null, TestPaths.Program("SosService.exe"), "1");
 		}
 
-		[Fact]
-		public void StartListensAndLogsAndRefusesABadSerialNumber()
+		private static void WriteSettings(string dir, params string[] settings)
+		{
+			File.WriteAllLines(Path.Combine(dir, "sossvr.prp"), settings);
+			File.WriteAllLines(Path.Combine(dir, "srcsafe.ini"), new string[] { "[Users]", "admin = admin" });
+		}
+
+		/// <summary>
+		/// Connects once the server listens, trying for 20 seconds.
+		/// </summary>
+		private static SosClient Connect(int port)
+		{
+			for (int i = 0; ; i++)
+			{
+				try { return new SosClient(port); }
+				catch (Exception) { if (i == 100) throw; Thread.Sleep(200); }
+			}
+		}
+
+		private static string ReadLog(string dir)
+		{
+			using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(dir, "log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return reader.ReadToEnd();
+		}
+
+		/// <summary>
+		/// Neither a refused serial number nor a user registered by hand gives a licence.
+		/// </summary>
+		[Theory]
+		[InlineData("server.serialnumbers=000000010010000000000000deadbeef", "Refused serial number: 000000010010000000000000deadbeef")]
+		[InlineData("server.user1=admin", "listen for connections")]
+		public void StartListensAndLogsAndRefusesALoginWithoutALicence(string setting, string logged)
 		{
 			string dir = TestPaths.NewFolder();
 			int port = TestPaths.FreePort();
-			Process p = Start(dir, "server.unsecureport=" + port, "server.databases=srcsafe.ini", "server.logtype=2",
-				"server.serialnumbers=000000010010000000000000deadbeef");
+			Process p = Start(dir, "server.unsecureport=" + port, "server.databases=srcsafe.ini", "server.logtype=2", setting);
 			try
 			{
-				SosClient client = null;
-				for (int i = 0; i < 100 && client == null; i++)
-				{
-					try { client = new SosClient(port); }
-					catch (Exception) { Thread.Sleep(200); }
-				}
+				SosClient client = Connect(port);
 				Reply challenge = client.Read();
 				Assert.Equal(200, challenge.Number);
 				Assert.Equal("srcsafe.ini", challenge.Lines[0]);
 
-				// The refused key adds no licence, so the login is answered, then refused.
+				// No licence, so the login is answered, then refused.
 				Reply login = client.Request(100, "Database", "srcsafe.ini", "Username", "admin", "Password", "admin", "Protocol-Version", "2.0");
 				Assert.Equal(300, login.Number);
 				Assert.Equal(411, client.Read().Number);
 				client.Dispose();
 
-				string log;
-				using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(dir, "log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-					log = reader.ReadToEnd();
+				string log = ReadLog(dir);
 				Assert.Contains("listen for connections on unsecure port " + port, log);
-				Assert.Contains("Refused serial number: 000000010010000000000000deadbeef", log);
+				Assert.Contains(logged, log);
 			}
 			finally
 			{
 				p.Kill();
 			}
+		}
+
+		/// <summary>
+		/// The service start: mono-service hosts it as the service control manager does, and
+		/// SIGTERM to the process id in its lock file stops it.
+		/// </summary>
+		[Fact]
+		public void ServiceStartsUnderMonoServiceAndStopsOnTerm()
+		{
+			string dir = TestPaths.NewFolder();
+			int port = TestPaths.FreePort();
+			string lockFile = Path.Combine(dir, "sos.lock");
+			WriteSettings(dir, "server.unsecureport=" + port, "server.databases=srcsafe.ini", "server.logtype=2");
+			ProcessStartInfo info = new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + dir + " " + TestPaths.Program("SosService.exe"));
+			info.UseShellExecute = false;
+			Assert.True(Process.Start(info).WaitForExit(30000));
+
+			using (SosClient client = Connect(port))
+				Assert.Equal(200, client.Read().Number);
+			Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit(30000);
+			for (int i = 0; i < 100 && !ReadLog(dir).Contains("Stopping the service."); i++)
+				Thread.Sleep(200);
+			Assert.Contains("Stopping the service.", ReadLog(dir));
 		}
 
 		[Fact]

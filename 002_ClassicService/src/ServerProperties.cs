@@ -93,9 +93,10 @@ namespace ClassicService
 					}
 				}
 
-				// Registered users, in slot order from server.user1.
+				// Registered users, in slot order from server.user1, only in the slots the licences
+				// above pay for; any others go through ValidUser's licence check again.
 				_validUsers = new ArrayList();
-				for (int i = 1; (s = p.GetProperty("server.user" + i)) != null; i++)
+				for (int i = 1; i <= _nLicenses && (s = p.GetProperty("server.user" + i)) != null; i++)
 				{
 					_validUsers.Add(s);
 				}
