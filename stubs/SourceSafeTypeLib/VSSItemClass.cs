@@ -270,7 +270,7 @@ namespace SourceSafeTypeLib
 				List<object> list = new List<object>();
 				foreach (Node child in _node.Children)
 				{
-					if ((IncludeDeleted || !child.Deleted) && child.Added <= (_at > 0 ? _at : long.MaxValue))
+					if ((IncludeDeleted || !child.Deleted) && (_at == 0 || child.Added <= _at))
 						list.Add(_at > 0 ? ItemAt(child) : new VSSItemClass(_db, child, -1));
 				}
 				return new VSSCollection(list);
