@@ -96,6 +96,11 @@ namespace Tests
 				Reply first = client.Request(105, "Project", "$/p", "File", "a.txt", "Version", "1");
 				Assert.Equal(203, first.Number);
 				Assert.Equal("one", first.Text);
+
+				// A name longer than the temp folder's file system takes: the get fails, and says so.
+				string longName = new string('n', 300);
+				Assert.Equal(300, client.Request(114, "Project", "$/p", "File", "a.txt", "Name", longName).Number);
+				Assert.Equal(400, client.Request(105, "Project", "$/p", "File", longName).Number);
 			}
 		}
 

@@ -330,6 +330,11 @@ namespace Tests
 				Assert.Equal(404, client.Request(110, "Project", "$/p", "File", "a.txt").Number);
 				Assert.Equal(401, client.Upload(110, "x", "Project", "$/p", "File", "none.txt").Number);
 				Assert.Equal(409, client.Upload(104, "x", "Project", "$/p", "File", "a.txt").Number);
+
+				// A refused check-in leaves its longer body in the temp folder; the next one replaces it.
+				Assert.Equal(402, client.Upload(110, "a longer body", "Project", "$/p", "File", "a.txt").Number);
+				client.Checkin("$/p", "a.txt", "short");
+				Assert.Equal("short", client.GetFile("$/p", "a.txt"));
 			}
 		}
 	}

@@ -132,9 +132,14 @@ namespace ClassicService
 	    {
 		throw e;		
 	    }
-	    uint ulCRC = GetCRC(fs);
-	    fs.Close();
-	    return ulCRC;
+	    try
+	    {
+		return GetCRC(fs);
+	    }
+	    finally
+	    {
+		fs.Close();
+	    }
 	}
 	
     }

@@ -511,13 +511,14 @@ namespace ClassicService
 						skeyBuf = new byte[ this._nDefaultKeyLen ];
 
 						for( bodyLength = 0; bodyLength < this._nDefaultKeyLen; bodyLength++ )
-							skeyBuf[bodyLength] = bodyBlock[bodyLength + this._nDefaultKeyLen];
+							skeyBuf[bodyLength] = bodyBlock[bodyLength + this._nChallengeBytes];
 
 						this._crypto.SetKey( skeyBuf, this._nDefaultKeyLen );
 					}
 					catch ( Exception e )
 					{
 						Log.Message( TraceLevel.Error, "{0}: Exception during Login(): {1}", this._sessionID, e.Message );
+						throw;
 					}
 				}
 
@@ -537,9 +538,6 @@ namespace ClassicService
 				{
 					Log.Message( TraceLevel.Error, "{0}: Exception during Login while checking ProjectRightsEnabled: {1}", this._sessionID, e.Message );
 				}
-
-                // Project rights are not enforced.
-                Server.RightsEnabled = false;
 
 				//  Use the server's temp directory and create a user subdirectory in it
 				this._userTempDir = ServerUtil.MakeTempDir( Server.TempPath, this._username, "\\" );
@@ -995,7 +993,7 @@ namespace ClassicService
 								found = true;
 								break;
 							}
-							else if( pin.EndsWith( item.Name ) )
+							else if( String.Compare( pin, item.Name, true ) == 0 )
 							{
 								pinned.RemoveAt( i );
 								if( !ServerUtil.PinStatusConfirm( item ) )
@@ -1247,6 +1245,7 @@ namespace ClassicService
 					string excluded = (string)Server.ExcludedExtensions[i];
 					if( String.Compare( excluded, extension, true ) == 0 )
 					{
+						fStream.Close();
 						throw new ServerException(400);
 					}
 				}
@@ -4135,7 +4134,7 @@ Headers
 			catch ( Exception e ) 
 			{
 				Log.Message( TraceLevel.Error, "{0}: Exception getting file. {1}", this._sessionID, e.Message );
-				return;
+				throw new ServerException(400);
 			}
 
 			if( !File.Exists(_tmpFile) )
@@ -4426,22 +4425,24 @@ Headers
 
 				strFilePathTemp	  = strFilePath + ".cmp";
 
-				fsOutputFile = File.OpenWrite( strFilePathTemp );
+				fsOutputFile = File.Create( strFilePathTemp );
 				bsOutputFile = new BufferedStream( fsOutputFile );
 
 				int ch = bsInputFile.ReadByte();
+				int prev = -1;
 
 				while( ch != -1 )
 				{
-					if( ch == '\r' || ch == '\n' )
+					if( ch == '\r' || ( ch == '\n' && prev != '\r' ) )
 					{
 						byte[] unixMarker = ServerUtil.StringToBlocks( Environment.NewLine );
 						bsOutputFile.Write( unixMarker, 0, unixMarker.Length );
 					}
-					else
+					else if( ch != '\n' )
 					{
 						bsOutputFile.Write( new byte[]{(byte)ch}, 0, 1 );
 					}
+					prev = ch;
 					ch = bsInputFile.ReadByte();
 				}
 				bsOutputFile.Flush();

@@ -100,10 +100,10 @@ namespace ClassicService
 
 		public static void PruneClients()
 		{
-			int nCount = _Clients.Count;
 			//remove clients not in use
             lock (_Clients.SyncRoot)
 			{
+				int nCount = _Clients.Count;
 				// Walking backwards means RemoveAt does not shift entries that have not been
 				// visited yet.
 				for (int i = nCount - 1; i >= 0; i--)
@@ -124,10 +124,10 @@ namespace ClassicService
 			//get current time
 			long nTicks = DateTime.Now.Ticks;
 			
-			//recount
-			nCount = _Clients.Count;
             lock (_Clients.SyncRoot)
 			{
+				//recount
+				int nCount = _Clients.Count;
 				for (int i = nCount - 1; i >= 0; i--)
 				{
 					Client c = (Client)_Clients[i];					

@@ -185,9 +185,9 @@ namespace ClassicService
 
 			try
 			{
-				FileStream fsOut = File.OpenWrite(fileName);
 				byte[] bytesRec = null;
 				Receive(ref bytesRec, socket, numBytes, crypto);
+				FileStream fsOut = File.Create(fileName);
 				fsOut.Write(bytesRec, 0, bytesRec.Length);
 				fsOut.Flush();
 				fsOut.Close();
@@ -388,6 +388,7 @@ namespace ClassicService
 		{
 			string strTempFileName = fsSrc.Name + ".enc";
 			FileStream fsTarget = null;
+			FileStream fsTemp = null;
 
 			try
 			{
@@ -396,7 +397,7 @@ namespace ClassicService
 
 				// Create a temporary enc file stream.
 				BufferedStream src = new BufferedStream(fsSrc, BIG_DISK_BUFFER_SIZE);
-				FileStream fsTemp = new FileStream(strTempFileName, FileMode.Create, FileAccess.ReadWrite);
+				fsTemp = new FileStream(strTempFileName, FileMode.Create, FileAccess.ReadWrite);
 				BufferedStream tmp = new BufferedStream(fsTemp);
 
 				// 1. Send CBC Initial Vector
@@ -455,6 +456,8 @@ namespace ClassicService
 			catch (System.Exception e)
 			{
 				Log.Message(System.Diagnostics.TraceLevel.Error, "Exception in _EncryptBig(): {0}", e.Message);
+				if (fsTemp != null)
+					fsTemp.Close();
 				File.Delete(strTempFileName);
 				fsTarget = null;
 			}
@@ -577,13 +580,14 @@ namespace ClassicService
 			if (fsSrc.Length < 24)
 				return null;
 
+			FileStream fsTarget = null;
 			try
 			{
 				// Ensure beginning of stream.
 				fsSrc.Seek(0, SeekOrigin.Begin);
 
 				BufferedStream src = new BufferedStream(fsSrc, BIG_DISK_BUFFER_SIZE);
-				FileStream fsTarget = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
+				fsTarget = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
 				BufferedStream tgt = new BufferedStream(fsTarget, BIG_DISK_BUFFER_SIZE);
 
 				byte[] bytesIV = new byte[8];
@@ -641,6 +645,8 @@ namespace ClassicService
 			catch (System.Exception e)
 			{
 				Log.Message(System.Diagnostics.TraceLevel.Error, "Exception in _DecryptBig(): {0}", e.Message);
+				if (fsTarget != null)
+					fsTarget.Close();
 				File.Delete(fileName);
 				return null;
 			}

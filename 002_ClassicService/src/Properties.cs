@@ -18,21 +18,22 @@ namespace ClassicService
 		}
 		public bool Load(string file)
 		{
+			StreamReader sr = null;
 			try
 			{
 				_filename = file;
-				StreamReader sr = new StreamReader(file);
+				sr = new StreamReader(file);
 				string line;
 				while ((line = sr.ReadLine())!=null)
 				{
 					if (line != null && line.Length > 0)
 					{
-						if (line[0] != '#')
+						if (line[0] != '#' && line.IndexOf('=') >= 0)
 						{
 							int eq = line.IndexOf('=');
 							string propName	= line.Substring(0,eq);
 							string propVal	= line.Substring(eq+1,line.Length-(eq+1));
-							_props.Add(propName,propVal);
+							_props[propName] = propVal;
 						}
 						else if (line.StartsWith("#server"))
 						{
@@ -46,6 +47,8 @@ namespace ClassicService
 			catch (System.Exception ie)
 			{
 				Log.Message("Properties.Load error: {0}", ie.Message);
+				if (sr != null)
+					sr.Close();
 				return false;
 			}
 		}

@@ -318,7 +318,6 @@ namespace ClassicService
                                 }
                                 else
                                 {
-                                    i++;
                                     EnsureIndex(j, HEADER_BUFFER_SIZE);
                                     tempname[j++] = decrypted[i++];
                                     isLastChar = false;
@@ -566,6 +565,7 @@ namespace ClassicService
             catch (Exception ex)
             {
                 Trace.WriteLine("Send failed: " + ex.Message);
+                return false;
             }
 
             return true;

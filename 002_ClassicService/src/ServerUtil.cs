@@ -298,9 +298,9 @@ namespace ClassicService
 			int nYear = 1900;
 			while(nHoursDays >= 365)
 			{
-				// Stops at exactly 365 days left, so the last day of a leap year is not carried
+				// Stops at exactly 365 days left in a leap year, so its last day is not carried
 				// into the next year.
-				if (nHoursDays == 365)
+				if (nHoursDays == 365 && (nYear % 4) == 0 && ((nYear % 100) != 0 || (nYear % 400) == 0))
 					break;
 				if ((nYear % 4) == 0) //leap year
 				{
@@ -312,6 +312,7 @@ namespace ClassicService
 				nHoursDays-=365;
 				nYear++;
 			}
+			nHoursDays++; //the months count the day of the year from 1
 			//deal with leap year
 			int nLengthOfFeb = 28;
 			if ((nYear % 4) == 0) //leap year
@@ -558,6 +559,7 @@ namespace ClassicService
 					FileMode.Create, FileAccess.Write));
 				tranOS = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(tranBis);
 				int read = 0;
+				file.Seek(0, System.IO.SeekOrigin.Begin);
 				while (read < len)
 				{
 					int got = file.Read(buf, 0, buf.Length);
@@ -645,7 +647,7 @@ namespace ClassicService
 							"Length of uncompressed file wrong.");
 					}
 				}
-				clearFile = File.OpenWrite(newFileName);
+				clearFile = File.Create(newFileName);
 				if (nTotalRead > 0)
 					clearFile.Write(byteTemp, 0, (int)nTotalRead);
 
@@ -831,7 +833,7 @@ namespace ClassicService
 						tranBis);
 				}
 
-				clearFile = File.OpenWrite(newFileName);
+				clearFile = File.Create(newFileName);
 
 				// Reads in chunks of up to 8192 bytes and never past origLen, so trailing data is
 				// ignored.
