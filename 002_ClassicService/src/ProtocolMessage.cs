@@ -318,6 +318,7 @@ namespace ClassicService
                                 }
                                 else
                                 {
+                                    i++;
                                     EnsureIndex(j, HEADER_BUFFER_SIZE);
                                     tempname[j++] = decrypted[i++];
                                     isLastChar = false;
