@@ -318,9 +318,9 @@ namespace ClassicService
 			}
 
 			if( this._crypto == null )
-				messageOut.Number = 200;
+				messageOut.Number = ProtocolMessage.CHALLENGE;
 			else
-				messageOut.Number = 250;
+				messageOut.Number = ProtocolMessage.SECURE_CHALLENGE;
 			messageOut.AddHeader( new ProtocolHeader( "Protocol-Version", BuildSettings.ProtocolVersion ) );
 			messageOut.AddHeader( new ProtocolHeader( "Message-ID", ServerUtil.FormatInt(this._messageId++, 8, '0') ) );
 			if( strAliasList.Length > 0 )
@@ -362,14 +362,14 @@ namespace ClassicService
 
 			if( messageIn == null )
 			{
-				messageOut.Number = 403;
+				messageOut.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 				messageOut.Send( this._socket );
 				return false;
 			}
 			
-			if( messageIn.Number != 100 )
+			if( messageIn.Number != ProtocolMessage.LOGIN )
 			{
-				messageOut.Number = 403;
+				messageOut.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 				messageOut.Send( this._socket );
 				return false;
 			}
@@ -382,7 +382,7 @@ namespace ClassicService
 			{
 				this._nDefaultKeyLen = Int32.Parse(strKeyLength);
                 if (this._nDefaultKeyLen != 16 && this._nDefaultKeyLen != 7)
-                    throw new ServerException(404);
+                    throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				this._crypto.KeyLength = this._nDefaultKeyLen;
 			}
 			if( strId != null )
@@ -409,16 +409,16 @@ namespace ClassicService
 				Log.Message( TraceLevel.Verbose, "{0}: Process the client's crypto login request.", this._sessionID );
 				string strUsername = messageIn.GetHeaderValue( "Username" );
 				if( strUsername == null)
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 				int nStatus = this._crypto.LoadUserKey( strUsername );
 				if( nStatus != 0 )
 					throw new ServerException( nStatus );
 
 				ProtocolMessage messageCrypto = ProtocolMessage.ParseStream( this._socket, this._crypto );
-				if( ( messageCrypto == null ) || ( messageCrypto.Number != 100 ) )
+				if( ( messageCrypto == null ) || ( messageCrypto.Number != ProtocolMessage.LOGIN ) )
 				{
-					messageOut.Number = 403;
+					messageOut.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 					messageOut.Send( this._socket );
 					return false;
 				}
@@ -443,7 +443,7 @@ namespace ClassicService
 					{
 						Log.Message( TraceLevel.Error, "{0}: Error authorizing client.",this._sessionID);
 					}
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 				messageOut.Send( this._socket );
 				return false;
@@ -462,18 +462,18 @@ namespace ClassicService
 				this._password    = messageIn.GetHeaderValue( "Password" );
 				Log.Message( TraceLevel.Info, "{0}: User '{1}' requesting to login to database '{2}'", this._sessionID, this._username, this._strDatabase );
 				if( this._strDatabase == null || this._username == null || this._password == null )
-					throw new ServerException( 404 );
+					throw new ServerException( ProtocolMessage.MISSING_HEADER );
 
 				string strProtocolVersion = messageIn.GetHeaderValue( "Protocol-Version" );
 				Log.Message( TraceLevel.Info, "{0}: Client is speaking protocol version {1}\r\n", this._sessionID, strProtocolVersion );
 				if( strProtocolVersion == null )
-					throw new ServerException( 408 );
+					throw new ServerException( ProtocolMessage.INVALID_PROTOCOL_VERSION );
 				int clientMajorVersion = Int32.Parse( strProtocolVersion.Substring( 0, 1 ) );
 				int serverMajorVersion = Int32.Parse( BuildSettings.ProtocolVersion.Substring( 0, 1 ) );
 				if( clientMajorVersion > serverMajorVersion )
-					throw new ServerException( 408 );
+					throw new ServerException( ProtocolMessage.INVALID_PROTOCOL_VERSION );
 				if( serverMajorVersion >= 3 && clientMajorVersion < 3 )
-					throw new ServerException( 408 );
+					throw new ServerException( ProtocolMessage.INVALID_PROTOCOL_VERSION );
 
 				if( this._crypto != null )
 				{
@@ -492,7 +492,7 @@ namespace ClassicService
 					{
 						contentLengthStr = messageIn.GetHeaderValue( "Content-Length" );
 						if( contentLengthStr == null )
-							throw new ServerException(404);
+							throw new ServerException(ProtocolMessage.MISSING_HEADER);
 						contentLength = long.Parse( contentLengthStr );
 
 						bodyBlock = MessageBody.Receive( this._socket, contentLength, this._crypto );
@@ -502,7 +502,7 @@ namespace ClassicService
 						{
 							if( challengeBytes[bodyLength] != bodyBlock[bodyLength] )
 							{
-								throw new ServerException( 415 );
+								throw new ServerException( ProtocolMessage.INVALID_KEY );
 							}
 						}
 
@@ -524,7 +524,7 @@ namespace ClassicService
 
 				this._database = new SourceSafeTypeLib.VSSDatabaseClass();
 				if( this._database == null )
-					throw new ServerException( 417 );
+					throw new ServerException( ProtocolMessage.MISSING_SRCSAFE_AUTO );
 				
 				Log.Message(TraceLevel.Verbose, "{0}: Open the database.", this._sessionID);
 				this._database.Open( this._strDatabase, this._username, this._password );
@@ -542,9 +542,9 @@ namespace ClassicService
 				//  Use the server's temp directory and create a user subdirectory in it
 				this._userTempDir = ServerUtil.MakeTempDir( Server.TempPath, this._username, "\\" );
 				if( this._userTempDir == null )
-					throw new ServerException( 400 );
+					throw new ServerException( ProtocolMessage.OPERATION_FAILED );
 
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 				messageOut.AddHeader( new ProtocolHeader( "VSS6 Build", "yes" ) );
 				messageOut.AddHeader( new ProtocolHeader( "Support-Pin-Status", "yes" ) );
 				if( Server.BugTrackingURL != null && Server.BugTrackingURL.Length > 0 )
@@ -566,7 +566,7 @@ namespace ClassicService
                 if (e is System.FormatException)
                 {
                     Log.Message(TraceLevel.Error, "{0}: Invalid client protocol version", this._sessionID);
-                    messageOut.Number = 408;
+                    messageOut.Number = ProtocolMessage.INVALID_PROTOCOL_VERSION;
                 }
                 else if (e is ServerException)
 				{
@@ -586,27 +586,27 @@ namespace ClassicService
 					string strErrorCode = String.Format( "{0:x}", ((System.Runtime.InteropServices.COMException)e).ErrorCode );
 					if( strErrorCode.EndsWith(Client.HRESULT_BAD_SRCSAFE_INI ) )
 					{
-						messageOut.Number = 416;
+						messageOut.Number = ProtocolMessage.BAD_SRCSAFE_INI;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_INVALID_PASSWORD ) || strErrorCode.EndsWith( Client.HRESULT_INVALID_ACCESS_CODE ) )
 					{
-						messageOut.Number = 403;
+						messageOut.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_USER_NOT_FOUND ) )
 					{
-						messageOut.Number = 400;
-						messageOut.AddHeader( new ProtocolHeader( "Error-ID", "421" ) );
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
+						messageOut.AddHeader( new ProtocolHeader( "Error-ID", ProtocolHeader.ERROR_ID_USER_NOT_FOUND ) );
 						body = ServerUtil.StringToByte( null, useCompression, e.Message, messageOut );
 						messageOut.AddHeader( new ProtocolHeader( "Content-Length", body.Length.ToString() ) );
 					}
 					else
 					{
-						messageOut.Number = 420;
+						messageOut.Number = ProtocolMessage.FAILED_DATABASE_OPEN;
 					}
 				}
 				else
 				{
-					messageOut.Number = 420;
+					messageOut.Number = ProtocolMessage.FAILED_DATABASE_OPEN;
 				}
 				messageOut.Send( this._socket );
 				if( body != null )
@@ -675,31 +675,31 @@ namespace ClassicService
 					Log.Message(TraceLevel.Error, "{0}: {1} ({2})", this._sessionID, e.Message, strErrorCode );
 					if( strErrorCode.EndsWith( Client.HRESULT_NOT_FOUND ) )
 					{
-						messageOut.Number = 401;
+						messageOut.Number = ProtocolMessage.NO_SUCH_FILE_OR_PROJECT;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_NOT_LOCKED ) )
 					{
-						messageOut.Number = 402;
+						messageOut.Number = ProtocolMessage.NOT_LOCKED;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_ALREADY_EXISTS ) )
 					{
-						messageOut.Number = 409;
+						messageOut.Number = ProtocolMessage.ALREADY_EXISTS;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_INVALID_VERSION ) )
 					{
-						messageOut.Number = 406;
+						messageOut.Number = ProtocolMessage.INVALID_VERSION;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_ALREADY_LOCKED ) || strErrorCode.EndsWith( Client.HRESULT_LOCKED_BY_USER ) )
 					{
-						messageOut.Number = 410;
+						messageOut.Number = ProtocolMessage.ALREADY_LOCKED;
 					}
 					else if( strErrorCode.EndsWith( Client.HRESULT_PINNED_TO_VERSION ) )
 					{
-						messageOut.Number = 422;
+						messageOut.Number = ProtocolMessage.PINNED_TO_VERSION;
 					}
 					else
 					{
-						messageOut.Number = 400;
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 					}
 				}
 				else if (e is System.ObjectDisposedException)
@@ -712,9 +712,9 @@ namespace ClassicService
 					Log.Message( TraceLevel.Error, "{0}: Exception: {1}", this._sessionID, e.Message );
 					Log.Message(TraceLevel.Verbose, "{0}: Error processing client request: {1}", this._sessionID, e.StackTrace);
 					if( messageId == null )
-						messageOut.Number = 407;
+						messageOut.Number = ProtocolMessage.UNRECOGNIZED_MESSAGE;
 					else
-						messageOut.Number = 400;
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 				retVal = messageOut.Send( this._socket );
 				if(this._tmpFile != null && File.Exists(this._tmpFile))
@@ -733,108 +733,108 @@ namespace ClassicService
 			Log.Message( TraceLevel.Verbose, "{0}: Received message number {1}.", this._sessionID, messageIn.Number );
 			switch( messageIn.Number )
 			{
-				case 124:	// change user password.
+				case ProtocolMessage.CHANGE_PASSWORD:	// change user password.
 					ChangePassword( messageIn, messageOut );
 					break;
-				case 123:	// keep-alive
-					messageOut.Number = 300;
+				case ProtocolMessage.NOOP:	// keep-alive
+					messageOut.Number = ProtocolMessage.SUCCESS;
 					messageOut.Send( this._socket );
 					break;
-				case 101:	// project tree
+				case ProtocolMessage.GET_PROJECT_TREE:	// project tree
 					GetProjectTree( messageIn, messageOut );
 					break;
-				case 102:	// list all files in the project
+				case ProtocolMessage.GET_FILE_LIST:	// list all files in the project
 					GetFileList( messageIn, messageOut );
 					break;
-				case 103:	// create new project
+				case ProtocolMessage.CREATE_PROJECT:	// create new project
 					CreateProject( messageIn, messageOut );
 					break;
-				case 104:	// add a new file
+				case ProtocolMessage.ADD_FILE:	// add a new file
 					AddFile( messageIn, messageOut );
 					break;
-				case 116:	// share file
+				case ProtocolMessage.SHARE_FILE:	// share file
 					Share( messageIn, messageOut );
 					break;
-				case 125:	// share project
+				case ProtocolMessage.SHARE_PROJECT:	// share project
 					ShareProject( messageIn, messageOut );
 					break;
-				case 121:	// branch file
+				case ProtocolMessage.BRANCH:	// branch file
 					Branch( messageIn, messageOut );
 					break;
-				case 122:	// search for stuff
+				case ProtocolMessage.SEARCH:	// search for stuff
 					Search( messageIn, messageOut );
 					break;
-				case 105:	// get file
+				case ProtocolMessage.GET_FILE:	// get file
 					GetFile( messageIn, messageOut );
 					break;
-				case 112:	// get file info to match
+				case ProtocolMessage.GET_FILE_INFO:	// get file info to match
 					GetFileInfo( messageIn, messageOut );
 					break;
-				case 111:	// get new and updated files in the project
+				case ProtocolMessage.GET_PROJECT:	// get new and updated files in the project
 					GetProject( messageIn, messageOut, false );
 					break;
-				case 115:	// get new and updated files in the project and bind
+				case ProtocolMessage.CHECKOUT_PROJECT:	// get new and updated files in the project and bind
 					GetProject( messageIn, messageOut, true );
 					break;
-				case 106:	// lock the file
+				case ProtocolMessage.LOCK_FILE:	// lock the file
 					LockFile( messageIn, messageOut );
 					break;
-				case 107:	// unlock the file
+				case ProtocolMessage.UNLOCK_FILE:	// unlock the file
 					UnlockFile( messageIn, messageOut );
 					break;
-				case 108:	// get the file's history
+				case ProtocolMessage.GET_FILE_HISTORY:	// get the file's history
 					GetFileHistory( messageIn, messageOut );
 					break;
-				case 117:	// get the project's history
+				case ProtocolMessage.GET_PROJECT_HISTORY:	// get the project's history
 					GetProjectHistory( messageIn, messageOut );
 					break;
-				case 109:	// apply a label
+				case ProtocolMessage.ADD_LABEL:	// apply a label
 					AddLabel( messageIn, messageOut );
 					break;
-				case 110:	// check-in the file
+				case ProtocolMessage.CHECKIN:	// check-in the file
 					Checkin( messageIn, messageOut );
 					break;
-				case 113:	// delete the file.
+				case ProtocolMessage.DELETE:	// delete the file.
 					Delete( messageIn, messageOut );
 					break;
-				case 128:	// purge a project or file.
+				case ProtocolMessage.PURGE:	// purge a project or file.
 					Purge( messageIn, messageOut );
 					break;
-				case 127:	// recover a project or file.
+				case ProtocolMessage.RECOVER:	// recover a project or file.
 					Recover( messageIn, messageOut );
 					break;
-				case 114:	// Rename an item.
+				case ProtocolMessage.RENAME:	// Rename an item.
 					Rename( messageIn, messageOut );
 					break;
-				case 120:	// Deploy (for Web Projects)
+				case ProtocolMessage.DEPLOY:	// Deploy (for Web Projects)
 					Deploy( messageIn, messageOut );
 					break;
-				case 126:	// Get project or file properties
+				case ProtocolMessage.GET_PROPERTIES:	// Get project or file properties
 					GetProperties( messageIn, messageOut );
 					break;
-				case 199:
+				case ProtocolMessage.EXIT:
 					retVal = false;
 					break;
-				case 118:	// pin the file
+				case ProtocolMessage.PIN_FILE:	// pin the file
 					PinFile( messageIn, messageOut );
 					break;
-				case 119:	// unpin the file
+				case ProtocolMessage.UNPIN_FILE:	// unpin the file
 					UnpinFile( messageIn, messageOut );
 					break;
-				case 130:	// Move a file
+				case ProtocolMessage.MOVE_FILE:	// Move a file
 					MoveFile( messageIn, messageOut );
 					break;
-				case 129:   // Move a project
+				case ProtocolMessage.MOVE_PROJECT:   // Move a project
 					MoveProject( messageIn, messageOut );
 					break;
-				case 131:	// Get the user's mantis issues
+				case ProtocolMessage.GET_BUGS:	// Get the user's mantis issues
 					GetBugs( messageIn, messageOut );
 					break;
-				case 132:	// Update a mantis issue
+				case ProtocolMessage.UPDATE_BUGS:	// Update a mantis issue
 					UpdateBugs( messageIn, messageOut );
 					break;
 				default:
-					messageOut.Number = 407;
+					messageOut.Number = ProtocolMessage.UNRECOGNIZED_MESSAGE;
 					retVal = messageOut.Send( this._socket );
 					break;
 			}
@@ -878,13 +878,13 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			Log.Message( TraceLevel.Verbose, "{0}: GetProjectTree project: {1}", this._sessionID, strProject );
 
 			SourceSafeTypeLib.IVSSItem project = null;
 			project = this._database.get_VSSItem( strProject, false );
 			if( project == null )
-				throw new ServerException( 401, strProject );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 			
 			string strTreeData = "";
 			StringBuilder sbTree = new StringBuilder();
@@ -895,7 +895,7 @@ namespace ClassicService
 			}
 
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
-			messageOut.Number = 201;
+			messageOut.Number = ProtocolMessage.PROJECT_TREE;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, strTreeData, messageOut );
 			messageOut.AddHeader( new ProtocolHeader( "Content-Length", body.Length.ToString() ) );
 			messageOut.Send( this._socket );
@@ -919,16 +919,16 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			Log.Message( TraceLevel.Verbose, "{0}: GetFileList project: {1}", this._sessionID, strProject );
 			bool bSendChecksum = messageIn.GetHeaderValue( "Send-Checksum" ) != null;
 
 			SourceSafeTypeLib.IVSSItem project = null;
 			project = this._database.get_VSSItem( strProject, false );
 			if( project == null )
-				throw new ServerException( 401, strProject );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 
 			ArrayList pinned = null;
 			string pinnedFilesStatus = messageIn.GetHeaderValue( "Send-Pin-Status" );
@@ -1113,14 +1113,14 @@ namespace ClassicService
 
 			if (old_file_version == true)
 			{
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 
 			string responseValue = builder.ToString();
 
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, responseValue, messageOut );
-			messageOut.Number = 202;
+			messageOut.Number = ProtocolMessage.FILE_LIST;
 			messageOut.AddHeader( new ProtocolHeader( "Content-Length", body.Length.ToString() ) );
 			if( bSendChecksum )
 				messageOut.AddHeader( new ProtocolHeader( "Send-Checksum", "yes" ) );
@@ -1192,7 +1192,7 @@ namespace ClassicService
 			bool ignoreRemoteDates = messageIn.GetHeaderValue( "Ignore-Remote-Dates" ) != null;
 
 			if(contentLengthValue == null)
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			long contentLength = long.Parse(contentLengthValue);
 			bool bIsTempFile = false;
@@ -1218,7 +1218,7 @@ namespace ClassicService
 				if( strOrigSize == null )
 				{
 					Log.Message(TraceLevel.Verbose, "{0}: Original Size is null.", this._sessionID);
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				}
 
 				originalSize	  = long.Parse(strOrigSize);
@@ -1233,7 +1233,7 @@ namespace ClassicService
 				fStream = MessageBody.Receive( tmpFileName, this._socket, contentLength, this._crypto );
 
 			if(fStream == null)
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 
 			if(Server.ExcludedExtensions != null)
 			{
@@ -1246,7 +1246,7 @@ namespace ClassicService
 					if( String.Compare( excluded, extension, true ) == 0 )
 					{
 						fStream.Close();
-						throw new ServerException(400);
+						throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 					}
 				}
 			}
@@ -1267,19 +1267,19 @@ namespace ClassicService
 			}
 			
 			if(fStream == null)
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 
 			string strParentProject     = messageIn.GetHeaderValue("Project");
 			
 			if( strParentProject == null || bIsTempFile )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled && ( this.GetProjectRights( strParentProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_ADDRENREM ) == 0 )
-				throw new ServerException( 421, strParentProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strParentProject );
 
 			SourceSafeTypeLib.IVSSItem parent   = null;
 			parent = this._database.get_VSSItem(strParentProject, false);
 			if(parent == null)
-				throw new ServerException(401,strParentProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT,strParentProject);
 
 			string strFileDescription   = messageIn.GetHeaderValue("Log");
 
@@ -1322,11 +1322,11 @@ namespace ClassicService
 
 			if(added == null)
 			{
-				messageOut.Number = 409;
+				messageOut.Number = ProtocolMessage.ALREADY_EXISTS;
 			}
 			else
 			{
-				messageOut.Number = 303;
+				messageOut.Number = ProtocolMessage.FILE_ADDED;
 				messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 				messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 				AddCheckoutHeaders(messageIn, messageOut, added);
@@ -1338,7 +1338,7 @@ namespace ClassicService
 					if (version == null)
 					{
 						messageOut.RemoveAllHeaders();
-						messageOut.Number = 400;
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 						bError = false;
 					}
 					else
@@ -1406,17 +1406,17 @@ namespace ClassicService
 			string strParentProject = messageIn.GetHeaderValue( "Project" );
 			string strShareProject  = messageIn.GetHeaderValue( "Share-Project" );
 			if( strParentProject == null || strFile == null || strShareProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			// Get the VSS file
 			SourceSafeTypeLib.IVSSItem proj = null;
 			proj = this._database.get_VSSItem( strShareProject, false );
 			if( proj == null )
-				throw new ServerException(401,strShareProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT,strShareProject);
 			SourceSafeTypeLib.IVSSItem share = null;
 			share = ServerUtil.LoadFileFromProject( this._database, strParentProject, strFile );
 			if( share == null )
-				throw new ServerException(401, Path.Combine(strParentProject, strFile));
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strParentProject, strFile));
 
             // Get the comment
             string strComment = messageIn.GetHeaderValue("Log");
@@ -1436,7 +1436,7 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem branch = null;
 				branch = ServerUtil.LoadFileFromProject( this._database, strShareProject, strFile );
 				if( branch == null )
-					throw new ServerException(401, Path.Combine(strShareProject, strFile));
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strShareProject, strFile));
 				branch.Branch( strComment, (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_GETNO );
 			}
 
@@ -1462,7 +1462,7 @@ namespace ClassicService
 			this.ShareProject( strProject, strShareProject, strComment, bRecursive, messageIn );
 
 			string strResponseTo = messageIn.GetHeaderValue( "Message-ID" );
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader( "Response-To", strResponseTo ) );
 			messageOut.AddHeader( new ProtocolHeader( "Message-ID", ServerUtil.FormatInt(this._messageId++, 8, '0') ) );
 			messageOut.Send( this._socket );
@@ -1490,30 +1490,30 @@ namespace ClassicService
 
 			// No project to share
 			if( strProject == null || strShareProjectParent == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			
 			//  Get the parent VSS project to share to.
 			SourceSafeTypeLib.IVSSItem parentShared = null;
 			parentShared = this._database.get_VSSItem( strShareProjectParent, false );
 			if( parentShared == null )
-				throw new ServerException( 401, strShareProjectParent );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strShareProjectParent );
 			
 			int iTmp = strProject.LastIndexOf('/');
 			if(iTmp == -1)
-				throw new ServerException(401);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT);
 			string strShareProject  = messageIn.GetHeaderValue( "New Project Name" );
 			if( strShareProject == null || strShareProject.Length == 0 )
 				strShareProject = strProject.Substring(iTmp+1);
 			SourceSafeTypeLib.IVSSItem ssShared = parentShared.NewSubproject(strShareProject, strComment);
 			string strShared = ssShared.Spec;
 			if(ssShared == null)
-				throw new ServerException(401, ssShared.Spec);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, ssShared.Spec);
 			
 			//  Get the parent VSS project to be shared.
 			SourceSafeTypeLib.IVSSItem toBeShared = null;
 			toBeShared = this._database.get_VSSItem( strProject, false );
 			if( toBeShared == null )
-				throw new ServerException(401, strProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 
 			SourceSafeTypeLib.IVSSItems items = toBeShared.get_Items( false );
 			for( int i = 1; i <= items.Count; i++)
@@ -1537,7 +1537,7 @@ namespace ClassicService
 						SourceSafeTypeLib.IVSSItem branch = null;
 						branch = ServerUtil.LoadFileFromProject( this._database, strShared, strName );
 						if( branch == null )
-							throw new ServerException(401, Path.Combine(strShared, strName));
+							throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strShared, strName));
 						branch.Branch( strComment, (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_GETNO );
 					}
 
@@ -1560,12 +1560,12 @@ namespace ClassicService
 			string strFile    = messageIn.GetHeaderValue("File");
 			string strLog     = messageIn.GetHeaderValue("Log");
 			if(strProject == null)
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			SourceSafeTypeLib.IVSSItem item = null;
 			item = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if(item == null)
-				throw new ServerException(401, Path.Combine(strProject, strFile));
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile));
 			item.Branch( strLog, (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_GETNO );
 
 			// retrieve the newly added version of the file.
@@ -1575,7 +1575,7 @@ namespace ClassicService
 			string strNewVerNum   = item.VersionNumber.ToString();
 
 			// Send back project, file, and version number.
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			messageOut.AddHeader( new ProtocolHeader("File", strFile) );
 			messageOut.AddHeader( new ProtocolHeader("Version", strNewVerNum) );
@@ -1597,15 +1597,15 @@ namespace ClassicService
 			bool bRecurse     = strRecurse != null ? true : false;
 
 			if( strProject == null )
-				throw new ServerException( 404 );
+				throw new ServerException( ProtocolMessage.MISSING_HEADER );
 
 			if( Server.RightsEnabled && !bRecurse && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			
 			SourceSafeTypeLib.IVSSItem project = null;
 			project = this._database.get_VSSItem( strProject, false );
 			if( project == null )
-				throw new ServerException( 401, strProject );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 
 			StringBuilder sbSearchResults = new StringBuilder();
 
@@ -1616,7 +1616,7 @@ namespace ClassicService
 			string strResults = sbSearchResults.ToString();
 			sbSearchResults = null;
 
-			messageOut.Number = 207;
+			messageOut.Number = ProtocolMessage.SEARCH_RESULTS;
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, strResults, messageOut );
 			messageOut.AddHeader( new ProtocolHeader( "Content-Length", body.Length.ToString() ) );
@@ -1710,7 +1710,7 @@ namespace ClassicService
 				strProject = messageIn.GetHeaderValue("Project");
 			string strFile         = messageIn.GetHeaderValue("File");
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			this.GetFile( strProject, strFile, messageIn, messageOut );
 			Log.MethodMessage( "{0}: Exit GetFile(1)", this._sessionID );
 		}
@@ -1743,19 +1743,19 @@ namespace ClassicService
 		{
 			Log.MethodMessage( "{0}: Enter GetFile(3)", this._sessionID );
 			if( strProject == null || strFile == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			Log.Message( TraceLevel.Verbose, "{0}: GetFile() file={1}", this._sessionID, strFile );
 			SourceSafeTypeLib.IVSSItem vssFile = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if( vssFile == null )
-				throw new ServerException( 401, Path.Combine(strProject, strFile) );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 
 			string strVersion = messageIn.GetHeaderValue( "Version" );
 			if( strVersion != null )
 			{
 				vssFile = ServerUtil.LoadVersion( vssFile, strVersion );
 				if( vssFile == null )
-					throw new ServerException( 406, strVersion );
+					throw new ServerException( ProtocolMessage.INVALID_VERSION, strVersion );
 			}
 
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
@@ -1779,11 +1779,11 @@ namespace ClassicService
 			string strFile             = messageIn.GetHeaderValue("File");
 			
 			if( strProject == null || strFile == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			SourceSafeTypeLib.IVSSItem vssFile = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if( vssFile == null )
-				throw new ServerException( 401, Path.Combine(strProject, strFile) );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 
 			string strChecksum = "";
 			if( messageIn.GetHeaderValue( "Send-Checksum" ) != null )
@@ -1820,7 +1820,7 @@ namespace ClassicService
 			//  Check headers for project name.
 			string strProject = messageIn.GetHeaderValue("Project");
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			string strRcrs     = messageIn.GetHeaderValue("Recursive");
 			if( strRcrs != null && String.Compare("No", strRcrs, true) != 0 )
@@ -1836,7 +1836,7 @@ namespace ClassicService
 				bMacEOL = true;
 			this.SendFiles( messageIn, strProject, strResponseTo, bRecursive, messageOut.Compress, bLockFiles, bUnixEOL, bMacEOL, false );
 
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit GetProject()", this._sessionID );
 		}
@@ -1869,7 +1869,7 @@ namespace ClassicService
                 project = null;
             }
             if( project == null )
-				throw new ServerException(401, strProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 			
 			string strLabel = messageIn.GetHeaderValue( "Label" );
 			if( strLabel != null )
@@ -1899,7 +1899,7 @@ namespace ClassicService
 		{
 			Log.MethodMessage( "{0}: Enter SendFiles(2)", this._sessionID );
 			if( project == null )
-				throw new ServerException(401);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT);
 			SourceSafeTypeLib.IVSSItems items = null;
 			items = project.get_Items( false );
 			foreach( SourceSafeTypeLib.IVSSItem item in items )
@@ -1957,7 +1957,7 @@ namespace ClassicService
 		{
 			Log.MethodMessage( "{0}: Enter SendLabelFiles()", this._sessionID );
 			if( project == null )
-				throw new ServerException(401);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT);
 			SourceSafeTypeLib.IVSSItems items = null;
 			items = project.get_Items( true );
 			foreach( SourceSafeTypeLib.IVSSItem item in items )
@@ -2019,7 +2019,7 @@ namespace ClassicService
 			string strProject       = messageIn.GetHeaderValue("Project");
 			string strFile          = messageIn.GetHeaderValue("File");
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_CHKUPD ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			bool bUnixEOL           = messageIn.GetHeaderValue("Unix-EOL-Marker") != null;
 			bool bMacEOL			= messageIn.GetHeaderValue("Mac-EOL-Marker") != null;
 			bool bIgnoreRemoteDates = messageIn.GetHeaderValue( "Ignore-Remote-Dates" ) != null;
@@ -2045,13 +2045,13 @@ namespace ClassicService
 			Log.MethodMessage( "{0}: Enter LockFile(2)", this._sessionID );
 
 			if( strProject == null || strFile == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			string strFullpath       = strProject + "/" + strFile;
 			string strTemp           = CombineInDir( _userTempDir, strFile );
 			SourceSafeTypeLib.IVSSItem item = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if( item == null )
-				throw new ServerException( 401, strFullpath );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strFullpath );
 			int iCheckoutFlags = (int)( SourceSafeTypeLib.VSSFlags.VSSFLAG_GETNO | SourceSafeTypeLib.VSSFlags.VSSFLAG_USERRONO );
 			if( bUnixEOL )
 				iCheckoutFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_EOLLF;
@@ -2085,15 +2085,15 @@ namespace ClassicService
 
 			if( bIsCheckedOutByUser )
 			{
-				messageOut.Number = 410;
+				messageOut.Number = ProtocolMessage.ALREADY_LOCKED;
 			}
 			else if(coStatus != (int)SourceSafeTypeLib.VSSFileStatus.VSSFILE_CHECKEDOUT_ME)
 			{
-				messageOut.Number = 400;
+				messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 			}
 			else
 			{
-				messageOut.Number = 304;
+				messageOut.Number = ProtocolMessage.FILE_LOCKED;
 				messageOut.AddHeader( new ProtocolHeader( "Project", strProject ) );
 				messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 				messageOut.AddHeader( new ProtocolHeader( "Version", item.VersionNumber.ToString() ) );
@@ -2105,7 +2105,7 @@ namespace ClassicService
 					if (version == null)
 					{
 						messageOut.RemoveAllHeaders();
-						messageOut.Number = 400;
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 					}
 					else
 					{
@@ -2131,20 +2131,20 @@ namespace ClassicService
 			string strProject       = messageIn.GetHeaderValue("Project");
 			string strFile          = messageIn.GetHeaderValue("File");
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			SourceSafeTypeLib.IVSSItem item = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if(item == null)
-				throw new ServerException( 401, Path.Combine(strProject, strFile) );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 
 			if( item.IsCheckedOut != (int)SourceSafeTypeLib.VSSFileStatus.VSSFILE_CHECKEDOUT_ME )
-				throw new ServerException(402);
+				throw new ServerException(ProtocolMessage.NOT_LOCKED);
 
 			string strTemp = CombineInDir( _userTempDir, strFile );
 			int iUndoCheckoutFlags = (int)( SourceSafeTypeLib.VSSFlags.VSSFLAG_GETNO | SourceSafeTypeLib.VSSFlags.VSSFLAG_DELYES | SourceSafeTypeLib.VSSFlags.VSSFLAG_USERRONO );
 			item.UndoCheckout( strTemp, iUndoCheckoutFlags );
 			
-			messageOut.Number = 302;
+			messageOut.Number = ProtocolMessage.FILE_UNLOCKED;
 			messageOut.AddHeader( new ProtocolHeader( "Project", strProject ) );
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			AddCheckoutHeaders(messageIn, messageOut, item);
@@ -2165,10 +2165,10 @@ namespace ClassicService
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			string strFile    = messageIn.GetHeaderValue( "File" );
 			if( strProject == null || strFile == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 
 			bool bSendAction = false;
 			string strSendAction = messageIn.GetHeaderValue( "Send-Action" );
@@ -2178,16 +2178,16 @@ namespace ClassicService
 			SourceSafeTypeLib.IVSSItem itemVersion = null;
 			itemVersion = this._database.get_VSSItem( strProject + "/" + strFile, false );
 			if( itemVersion == null )
-				throw new ServerException( 401, Path.Combine(strProject, strFile) );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 			SourceSafeTypeLib.IVSSVersions versionList = null;
 			versionList = itemVersion.get_Versions( 0 );
 			if( versionList == null )
-				throw new ServerException( 400 );
+				throw new ServerException( ProtocolMessage.OPERATION_FAILED );
 			StringBuilder sbReturnVal = new StringBuilder();
 
 			System.Collections.IEnumerator ienum = versionList.GetEnumerator();
 			if(ienum == null)
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			ienum.Reset();
 			ienum.MoveNext();
 			SourceSafeTypeLib.IVSSVersion version = (SourceSafeTypeLib.IVSSVersion)ienum.Current;
@@ -2250,10 +2250,10 @@ namespace ClassicService
 			ienum = null;
 			versionList = null;
 			if( bError )
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 
 			string responseValue = sbReturnVal.ToString();
-			messageOut.Number = 204;
+			messageOut.Number = ProtocolMessage.FILE_HISTORY;
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, responseValue, messageOut );
@@ -2275,10 +2275,10 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			if( strProject == null )
-				throw new ServerException( 404 );
+				throw new ServerException( ProtocolMessage.MISSING_HEADER );
 
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 
 			bool bSendAction = false;
 			string strSendAction = messageIn.GetHeaderValue( "Send-Action" );
@@ -2288,7 +2288,7 @@ namespace ClassicService
 			SourceSafeTypeLib.IVSSItem itemVersion = null;
 			itemVersion = this._database.get_VSSItem( strProject, false );
 			if( itemVersion == null )
-				throw new ServerException( 401, strProject );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 			
 			DateTime fromDate = DateTime.MinValue;
 			string strFromDateVal = messageIn.GetHeaderValue( "From-Date" );
@@ -2322,7 +2322,7 @@ namespace ClassicService
 			SourceSafeTypeLib.IVSSVersions versionList = null;
 			versionList = itemVersion.get_Versions( versionFlags );
 			if( versionList == null )
-				throw new ServerException( 400, String.Concat("No versions for ", strProject) );
+				throw new ServerException( ProtocolMessage.OPERATION_FAILED, String.Concat("No versions for ", strProject) );
 			StringBuilder sbReturnVal = new StringBuilder();
 
 			System.Collections.IEnumerator ienum;
@@ -2331,7 +2331,7 @@ namespace ClassicService
 			ienum = versionList.GetEnumerator();
 			
 			if(ienum == null)
-				throw new ServerException(400, String.Concat("Unable to enumerate versions of ", strProject) );
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, String.Concat("Unable to enumerate versions of ", strProject) );
 
 			ienum.Reset();
 			ienum.MoveNext();
@@ -2448,7 +2448,7 @@ namespace ClassicService
 			
 			// ship it out.
 			string responseValue = sbReturnVal.ToString();
-			messageOut.Number = 206;
+			messageOut.Number = ProtocolMessage.PROJECT_HISTORY;
 			messageOut.AddHeader( new ProtocolHeader( "Project", strProject ) );
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, responseValue, messageOut );
@@ -2470,7 +2470,7 @@ namespace ClassicService
 			
 			string strLabel = messageIn.GetHeaderValue( "Label" );
 			if( strLabel == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			string strComment = messageIn.GetHeaderValue( "Log" );
 			if( strComment == null )
@@ -2478,7 +2478,7 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			string strFile = messageIn.GetHeaderValue( "File" );
 			if( strFile == null )
@@ -2487,14 +2487,14 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem project = null;
 				project = this._database.get_VSSItem( strProject, false );
 				if( project == null )
-					throw new ServerException(401, strProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				project.Label( strLabel, strComment );
 			}
 			else
 			{
 				SourceSafeTypeLib.IVSSItem item = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 				if( item == null )
-					throw new ServerException(401, Path.Combine(strProject, strFile));
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile));
 				Log.Message( TraceLevel.Verbose, "{0}: Preparing to apply label '{1}' to {2}", this._sessionID, strLabel, item.Spec );
 	
 				string strVersion = messageIn.GetHeaderValue( "Version" );
@@ -2502,13 +2502,13 @@ namespace ClassicService
 				{
 					item = ServerUtil.LoadVersion( item, strVersion );
 					if( item == null )
-						throw new ServerException( 406, strVersion );
+						throw new ServerException( ProtocolMessage.INVALID_VERSION, strVersion );
 				}
 
 				item.Label( strLabel, strComment );		
 			}
 			Log.Message( TraceLevel.Info, "{0}: Successfully applied label '{1}'", this._sessionID, strLabel );
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit AddLabel()", this._sessionID );
 		}
@@ -2530,7 +2530,7 @@ namespace ClassicService
 			
 			string contentLengthValue = messageIn.GetHeaderValue("Content-Length");
 			if(contentLengthValue == null)
-				throw new ServerException( 404 );
+				throw new ServerException( ProtocolMessage.MISSING_HEADER );
 			
 			long contentLength = long.Parse(contentLengthValue);
 			bool bIsTempFile = false;
@@ -2557,7 +2557,7 @@ namespace ClassicService
 				if( strOrigSize == null )
 				{
 					Log.Message(TraceLevel.Verbose, "{0}: Original Size is null. Checkin will fail.", this._sessionID);
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				}
 
 				originalSize = long.Parse(strOrigSize);
@@ -2570,7 +2570,7 @@ namespace ClassicService
 			else
 				fStream = MessageBody.Receive( tmpFileName, this._socket, contentLength, this._crypto );
 			if(fStream == null)
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			
 			fStream.Flush();
 			fStream.Close();
@@ -2585,15 +2585,15 @@ namespace ClassicService
 			}
 
 			if(fStream == null)
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 
 			uint checksumLocal = SharedUtils.GetChecksum(fStream.Name);
 			string strParentProject     = messageIn.GetHeaderValue("Project");
 			
 			if( strParentProject == null || bIsTempFile )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled && ( this.GetProjectRights( strParentProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_CHKUPD ) == 0 )
-				throw new ServerException( 421, strParentProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strParentProject );
 			
 			int status = (int)SourceSafeTypeLib.VSSFileStatus.VSSFILE_NOTCHECKEDOUT;
 			SourceSafeTypeLib.IVSSItem item = null;
@@ -2601,12 +2601,12 @@ namespace ClassicService
 			if(item == null)
 			{
 				Log.Message( TraceLevel.Verbose, "{0}: Unable to load {1} from {2}", this._sessionID, strFile, strParentProject );
-				throw new ServerException(401);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT);
 			}
 
 			status = item.IsCheckedOut;
 			if( status != (int)SourceSafeTypeLib.VSSFileStatus.VSSFILE_CHECKEDOUT_ME )
-				throw new ServerException(402);
+				throw new ServerException(ProtocolMessage.NOT_LOCKED);
 			
 			string strLog = messageIn.GetHeaderValue("Log");
 
@@ -2658,7 +2658,7 @@ namespace ClassicService
 				item.Get( ref strTmpFile, iGetFlags );
 				
 				// Open the file and send it back to the client
-				messageOut.Number = 419;
+				messageOut.Number = ProtocolMessage.CHECKIN_MERGE_FAILED;
 
 				if( !fStream.CanRead )
 				{
@@ -2713,7 +2713,7 @@ namespace ClassicService
 			}
 
 
-			messageOut.Number         = 301;
+			messageOut.Number         = ProtocolMessage.CHECKIN_COMPLETE;
 			messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			messageOut.AddHeader( new ProtocolHeader( "Version", item.VersionNumber.ToString() ) );
@@ -2726,7 +2726,7 @@ namespace ClassicService
 				if (version == null)
 				{
 					messageOut.RemoveAllHeaders();
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 					checkDifferent = false;
 				}
 				else
@@ -2795,14 +2795,14 @@ namespace ClassicService
 
 			string strParentProject = messageIn.GetHeaderValue("Project");
 			if( strParentProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled )
 			{
 				int accessRights = this.GetProjectRights( strParentProject );
 				if( ( accessRights & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_ADDRENREM ) == 0 )
-					throw new ServerException( 421, strParentProject );
+					throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strParentProject );
 				if( bPermanent && ( accessRights & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_DESTROY ) == 0 )
-					throw new ServerException( 421, strParentProject );
+					throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strParentProject );
 			}
 
 			string strFile = messageIn.GetHeaderValue( "File" );
@@ -2811,7 +2811,7 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem  project    = null;
 				project = this._database.get_VSSItem( strParentProject, false );
 				if( project == null )
-					throw new ServerException( 401, strParentProject );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strParentProject );
 				if( bPermanent )
 				{
 					project.Destroy();
@@ -2827,7 +2827,7 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem item = null;
 				item = this._database.get_VSSItem( strParentProject + "/" + strFile, false );
 				if( item == null )
-					throw new ServerException( 401, Path.Combine(strParentProject, strFile) );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strParentProject, strFile) );
 				if( bPermanent )
 				{
 					item.Destroy();
@@ -2838,7 +2838,7 @@ namespace ClassicService
 				}
 				Log.Message(TraceLevel.Info, "{0}: Successfully deleted file '{1}'", this._sessionID, item.Spec);
 			}
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit Delete()", this._sessionID );
 		}
@@ -2855,14 +2855,14 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue("Project");
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled )
 			{
 				int accessRights = this.GetProjectRights( strProject );
 				if( ( accessRights & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_ADDRENREM ) == 0 )
-					throw new ServerException( 421, strProject );
+					throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 				if( ( accessRights & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_DESTROY ) == 0 )
-					throw new ServerException( 421, strProject );
+					throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			}
 
 			string strFile = messageIn.GetHeaderValue( "File" );
@@ -2872,10 +2872,10 @@ namespace ClassicService
 			SourceSafeTypeLib.IVSSItem item = null;
 			item = this._database.get_VSSItem( strPath, true  );
 			if( item == null )
-				throw new ServerException( 401, strPath );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strPath );
 			item.Destroy();
 
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit Purge()", this._sessionID );
 		}
@@ -2892,12 +2892,12 @@ namespace ClassicService
 
 			string strProject = messageIn.GetHeaderValue("Project");
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled )
 			{
 				int accessRights = this.GetProjectRights( strProject );
 				if( ( accessRights & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_ADDRENREM ) == 0 )
-					throw new ServerException( 421, strProject );
+					throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			}
 
 			string strFile = messageIn.GetHeaderValue( "File" );
@@ -2906,7 +2906,7 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem project = null;
 				project=this._database.get_VSSItem( strProject, true );
 				if( project == null )
-					throw new ServerException( 401, strProject );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 				project.Deleted = false;
 			}
 			else
@@ -2914,10 +2914,10 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem item = null;
 				item = this._database.get_VSSItem( strProject + "/" + strFile, true );
 				if( item == null )
-					throw new ServerException( 401, Path.Combine(strProject, strFile) );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 				item.Deleted = false;
 			}
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit Recover()", this._sessionID );
 		}
@@ -2934,13 +2934,13 @@ namespace ClassicService
 
 			string strName = messageIn.GetHeaderValue( "Name" );
 			if( strName == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			string strParentProject = messageIn.GetHeaderValue("Project");
 			if( strParentProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled && ( this.GetProjectRights( strParentProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_ADDRENREM ) == 0 )
-				throw new ServerException( 421, strParentProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strParentProject );
 
 			string strFile = messageIn.GetHeaderValue( "File" );
 			if( strFile == null )
@@ -2948,7 +2948,7 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem item = null;
 				item = this._database.get_VSSItem( strParentProject, false  );
 				if( item == null )
-					throw new ServerException( 401, strParentProject );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strParentProject );
 				item.Name = strName;
 			}
 			else
@@ -2956,10 +2956,10 @@ namespace ClassicService
 				SourceSafeTypeLib.IVSSItem item = null;
 				item = this._database.get_VSSItem( strParentProject + "/" + strFile, false );
 				if( item == null )
-					throw new ServerException( 401, Path.Combine(strParentProject, strFile) );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strParentProject, strFile) );
 				item.Name = strName;
 			}
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit Rename()", this._sessionID );
 		}
@@ -2990,10 +2990,10 @@ Headers
 
 			string strProject    = messageIn.GetHeaderValue("Project");
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string strFile		 = messageIn.GetHeaderValue("File");
 			if( ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_DESTROY ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 
 			bool bReadonly       = false;
 			string strReadonly   = messageIn.GetHeaderValue("Read-only");
@@ -3029,7 +3029,7 @@ Headers
 					}
 				}
 			}
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit Deploy()", this._sessionID );
 		}
@@ -3047,7 +3047,7 @@ Headers
 
 			SourceSafeTypeLib.IVSSItem item = ServerUtil.LoadFileFromProject( this._database, strProject, strFile );
 			if( item == null )
-				throw new ServerException( 401, Path.Combine(strProject, strFile) );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
 			
 			string destFile		= CombineInDir( strDir, strFile );
 			int iDeployFlags = (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_REPREPLACE;
@@ -3081,7 +3081,7 @@ Headers
 				return;
 			project = this._database.get_VSSItem( strProject, false );
 			if(project == null)
-				throw new ServerException( 401, strProject );
+				throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 			
 			string destFile	= strDir;
 			int iDeployFlags = (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_REPREPLACE;
@@ -3143,12 +3143,12 @@ Headers
 			string strProject = messageIn.GetHeaderValue( "Project" );
 
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if( Server.RightsEnabled && ( this.GetProjectRights( strProject ) & (int)SourceSafeTypeLib.VSSRights.VSSRIGHTS_READ ) == 0 )
-				throw new ServerException( 421, strProject );
+				throw new ServerException( ProtocolMessage.BAD_PERMISSIONS, strProject );
 			string strFile    = messageIn.GetHeaderValue( "File" );
 
-			messageOut.Number = 208;
+			messageOut.Number = ProtocolMessage.PROPERTIES;
 			if( strFile == null )
 			{
 				//  getting project properties
@@ -3162,7 +3162,7 @@ Headers
 				SourceSafeTypeLib.IVSSItem project = null;
 				project = this._database.get_VSSItem( strProject, false );
 				if( project == null )
-					throw new ServerException( 401, strProject );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject );
 				SourceSafeTypeLib.IVSSItems items = null;
 				items = project.get_Items( true );
 
@@ -3208,10 +3208,10 @@ Headers
 				SourceSafeTypeLib.IVSSVersions versionList = null;
 				versionList = project.get_Versions( (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_RECURSNO );
 				if( versionList == null )
-					throw new ServerException( 400, String.Concat("Unable to get versions of ", strProject) );
+					throw new ServerException( ProtocolMessage.OPERATION_FAILED, String.Concat("Unable to get versions of ", strProject) );
 				System.Collections.IEnumerator ienum = versionList.GetEnumerator();
 				if(ienum == null)
-					throw new ServerException( 400, String.Concat("Unable to enumerate version of ", strProject) );
+					throw new ServerException( ProtocolMessage.OPERATION_FAILED, String.Concat("Unable to enumerate version of ", strProject) );
 				ienum.Reset();
 				ienum.MoveNext();
 				SourceSafeTypeLib.IVSSVersion version = (SourceSafeTypeLib.IVSSVersion)ienum.Current;
@@ -3292,10 +3292,10 @@ Headers
 				SourceSafeTypeLib.IVSSItem item = null;
 				item = this._database.get_VSSItem( strProject + "/" + strFile, false );
 				if( item == null )
-					throw new ServerException( 401, Path.Combine(strProject, strFile) );
+					throw new ServerException( ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, Path.Combine(strProject, strFile) );
                 if (item.Type == (int)SourceSafeTypeLib.VSSItemType.VSSITEM_PROJECT)
                 {
-                    throw new ServerException(400, "Item is not a file.");
+                    throw new ServerException(ProtocolMessage.OPERATION_FAILED, "Item is not a file.");
                 }
 				try
 				{
@@ -3417,7 +3417,7 @@ Headers
 				string strVers = messageIn.GetHeaderValue( "Version" );
 				bool bIgnoreRemoteDates = messageIn.GetHeaderValue( "Ignore-Remote-Dates" ) != null;
 				if( strProj == null || strFile == null || strVers == null )
-					throw new ServerException( 404 );
+					throw new ServerException( ProtocolMessage.MISSING_HEADER );
 				SourceSafeTypeLib.IVSSItem itemToPin = null;
 				itemToPin = ServerUtil.LoadFileFromProject( this._database, strProj, strFile );
 				
@@ -3435,7 +3435,7 @@ Headers
 					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(itemToPin);
 					messageOut.AddHeader( new ProtocolHeader( "Date", ServerUtil.ConvertDate( version.Date ) ) );
 				}
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			}
 			catch ( Exception e ) 
 			{
@@ -3446,7 +3446,7 @@ Headers
 				}
 				else
 				{
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 			}
 			messageOut.Send( this._socket );
@@ -3472,7 +3472,7 @@ Headers
 				string strProj = messageIn.GetHeaderValue( "Project" );
 				bool bIgnoreRemoteDates = messageIn.GetHeaderValue( "Ignore-Remote-Dates" ) != null;
 				if( strProj == null || strFile == null )
-					throw new ServerException( 404 );
+					throw new ServerException( ProtocolMessage.MISSING_HEADER );
 				SourceSafeTypeLib.IVSSItem itemToPin = null;
 				itemToPin = ServerUtil.LoadFileFromProject( this._database, strProj, strFile );
 				string strCheckVers = itemToPin.VersionNumber.ToString();
@@ -3492,7 +3492,7 @@ Headers
 					SourceSafeTypeLib.IVSSVersion version = ServerUtil.GetVersionInfo(itemToPin);
 					messageOut.AddHeader( new ProtocolHeader( "Date", ServerUtil.ConvertDate( version.Date ) ) );
 				}
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			}
 			catch ( Exception e ) 
 			{
@@ -3503,7 +3503,7 @@ Headers
 				}
 				else
 				{
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 			}
 			messageOut.Send( this._socket );
@@ -3543,7 +3543,7 @@ Headers
 			// can't connect, no url specified in config file
 			if( Server.BugTrackingURL == null || Server.BugTrackingURL.Length == 0 )
 			{
-				error = 424;
+				error = ProtocolMessage.INVALID_BUG_TRACKING_URL;
 				return false;
 			}
 
@@ -3582,14 +3582,14 @@ Headers
 			catch( Exception )
 			{
 				this._mantisService = null;
-				error = 425;
+				error = ProtocolMessage.EXCEPTION_IN_BUG_TRACKING;
                 return false;
 			}
 
 			if( E == null || Modulus == null )
 			{
 				this._mantisService = null;
-				error = 425;
+				error = ProtocolMessage.EXCEPTION_IN_BUG_TRACKING;
 				return false;
 			}
 
@@ -3637,14 +3637,14 @@ Headers
 				}
 				else
 				{
-					error = 423;
+					error = ProtocolMessage.INVALID_BUG_TRACKING_LOGIN;
 					return false;
 				}
 			}
 			catch( Exception )
 			{
 				this._mantisService = null;
-				error = 425;
+				error = ProtocolMessage.EXCEPTION_IN_BUG_TRACKING;
 				return false;
 			}
 
@@ -3719,7 +3719,7 @@ Headers
 
 			// send response
 			string issueString = sb.ToString();
-			messageOut.Number = 209;
+			messageOut.Number = ProtocolMessage.BUGS;
 
 			bool useCompression = messageIn.GetHeaderValue( "Use-Compression" ) != null;
 			byte[] body = ServerUtil.StringToByte( this._crypto, useCompression, issueString, messageOut );
@@ -3751,7 +3751,7 @@ Headers
 			contentLengthStr = messageIn.GetHeaderValue( "Content-Length" );
 			if( contentLengthStr == null )
 			{
-				throw new ServerException( 404 );
+				throw new ServerException( ProtocolMessage.MISSING_HEADER );
 			}
 			contentLength = long.Parse( contentLengthStr );
 			
@@ -3762,7 +3762,7 @@ Headers
 			numFilesStr = messageIn.GetHeaderValue( "Num-Files" );
 			if( numFilesStr == null )
 			{
-				throw new ServerException( 404 );
+				throw new ServerException( ProtocolMessage.MISSING_HEADER );
 			}
 			numFiles = long.Parse( numFilesStr );
 
@@ -3863,7 +3863,7 @@ Headers
 			else
 			{
 				this._mantisService.UpdateItemsFromSCC( intBugIDs, comment, resolve );
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			}
 
 			messageOut.Send( this._socket );
@@ -3888,7 +3888,7 @@ Headers
 				string strDestProjectName = messageIn.GetHeaderValue( "MoveTo-Project" );
 
 				if( strSrcProjectName == null || strFileName == null || strDestProjectName == null )
-					throw new ServerException( 404 );
+					throw new ServerException( ProtocolMessage.MISSING_HEADER );
 
 				string strOldPath = strSrcProjectName + "/" + strFileName;
 
@@ -3910,7 +3910,7 @@ Headers
 						}
 					}
 					if( !onlyUser )
-						throw new ServerException( 410 );
+						throw new ServerException( ProtocolMessage.ALREADY_LOCKED );
 				}
 
 				SourceSafeTypeLib.IVSSItem target = null;
@@ -3919,7 +3919,7 @@ Headers
 				// moving into the same project is not allowed.
 				string strFrom = itemToMove.Parent.Spec;
 				if( String.Compare( strFrom.ToLower(), strDestProjectName.ToLower() ) == 0 )
-					throw new ServerException( 409 );
+					throw new ServerException( ProtocolMessage.ALREADY_EXISTS );
 
 				target.Share((SourceSafeTypeLib.VSSItem)itemToMove, "Moved file " + strOldPath + " to " + strDestProjectName, 0);
 				itemToMove = ServerUtil.LoadFileFromProject( this._database, strSrcProjectName, strFileName );
@@ -3929,14 +3929,14 @@ Headers
 				itemToMove.Parent.LocalSpec = lp;
 				itemToMove.Deleted = true;
 
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			}
 			catch (Exception e)
 			{
 				if( e is System.Runtime.InteropServices.COMException )
 				{
 					Log.Message( TraceLevel.Error, "{0}: COM component exception in MoveFile(): {1}", this._sessionID, e.Message );
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 				else if( e is ServerException )
 				{
@@ -3946,7 +3946,7 @@ Headers
 				else
 				{
 					Log.Message( TraceLevel.Error, "{0}: Exception in MoveFile(): {1}", this._sessionID, e.Message );
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 			}
 
@@ -3972,7 +3972,7 @@ Headers
 
 				if( strSrcProjectName == null || strDestProjectName == null )
 				{
-					throw new ServerException( 404 );
+					throw new ServerException( ProtocolMessage.MISSING_HEADER );
 				}
 
 				SourceSafeTypeLib.VSSItem toBeMoved = null;
@@ -3984,11 +3984,11 @@ Headers
 				// moving into the same parent project is not allowed.
 				string strFrom = toBeMoved.Parent.Spec;
 				if( String.Compare( strFrom.ToLower(), strDestProjectName.ToLower() ) == 0 )
-					throw new ServerException( 409 );
+					throw new ServerException( ProtocolMessage.ALREADY_EXISTS );
 
 				toBeMoved.Move( target );
 
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			}
 			catch (Exception e)
 			{
@@ -4007,7 +4007,7 @@ Headers
 					{
 						Log.Message(TraceLevel.Error, "{0}: Exception in MoveProject(): {1}", this._sessionID, e.Message);
 					}
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 			}
 
@@ -4134,11 +4134,11 @@ Headers
 			catch ( Exception e ) 
 			{
 				Log.Message( TraceLevel.Error, "{0}: Exception getting file. {1}", this._sessionID, e.Message );
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 
 			if( !File.Exists(_tmpFile) )
-				throw new ServerException(400, _tmpFile);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, _tmpFile);
 
 			//  open the filestream to send...
 			//
@@ -4178,13 +4178,13 @@ Headers
 					Log.Message(TraceLevel.Error, "{0}: Exception trying to retrieve version date: {1}", this._sessionID, e.Message);
 					if( e is ServerException )
 						throw;
-					throw new ServerException(400);
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 				}
 			}
 
 			//  Send the file back over the socket
 			//
-			messageOut.Number         = 203;
+			messageOut.Number         = ProtocolMessage.FILE;
 			messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			string strCookie = messageIn.GetHeaderValue( "Client-Cookie" );
@@ -4300,7 +4300,7 @@ Headers
 			
 			bool ignoreRemoteDates = messageIn.GetHeaderValue( "Ignore-Remote-Dates" ) != null;
 			string strFile = file.Name;
-			messageOut.Number = 205;
+			messageOut.Number = ProtocolMessage.FILE_INFO;
 			messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 			messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 			messageOut.AddHeader( new ProtocolHeader( "Version", file.VersionNumber.ToString() ) );
@@ -4316,7 +4316,7 @@ Headers
 				if (version == null)
 				{
 					messageOut.RemoveAllHeaders();
-					messageOut.Number = 400;
+					messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 				}
 				else
 				{
@@ -4345,13 +4345,13 @@ Headers
 				}
 
 				Log.Message( TraceLevel.Info, "{0}: Changed password for user {1}", this._sessionID, this._username );
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 				messageOut.Send( this._socket );
 				user = null;
 			}
 			catch( Exception e )
 			{
-				throw new ServerException( 400, e.Message );
+				throw new ServerException( ProtocolMessage.OPERATION_FAILED, e.Message );
 			}
 			Log.MethodMessage( "{0}: Exit ChangePassword()", this._sessionID );
 		}
@@ -4368,12 +4368,12 @@ Headers
 
 			string strProject = messageIn.GetHeaderValue( "Project" );
 			if( strProject == null )
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			
 			int iTmp = strProject.LastIndexOf('/');
 			if(iTmp == -1)
 			{
-				throw new ServerException(401, strProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 			}
 
 			SourceSafeTypeLib.IVSSItem parentToBe = null;
@@ -4383,7 +4383,7 @@ Headers
 				strParent = "$/";
 			parentToBe = this._database.get_VSSItem(strParent, false);
 			if(parentToBe == null)
-				throw new ServerException(401, strProject);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 			
 			string strComment = messageIn.GetHeaderValue( "Log" );
 			if(strComment == null)
@@ -4392,9 +4392,9 @@ Headers
 			SourceSafeTypeLib.IVSSItem checkForProj = null;
 			checkForProj = parentToBe.NewSubproject(strProject.Substring(iTmp+1), strComment);
 			if(checkForProj == null)
-				messageOut.Number = 409;
+				messageOut.Number = ProtocolMessage.ALREADY_EXISTS;
 			else
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send( this._socket );
 			Log.MethodMessage( "{0}: Exit CreateProject()", this._sessionID );
 		}
@@ -4404,7 +4404,7 @@ Headers
 			string strPath = Path.Combine( strDir, strName );
 			string strFullDir = Path.GetFullPath( strDir ).TrimEnd( Path.DirectorySeparatorChar ) + Path.DirectorySeparatorChar;
 			if( !Path.GetFullPath( strPath ).StartsWith( strFullDir, StringComparison.OrdinalIgnoreCase ) )
-				throw new ServerException( 400 );
+				throw new ServerException( ProtocolMessage.OPERATION_FAILED );
 			return strPath;
 		}
 

@@ -256,7 +256,7 @@ namespace ClassicService
 				// Verify
 				if (iLength != numBytes)
 				{
-					throw new ServerException(400, "Bytes received doesn't match the bytes specified.");
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED, "Bytes received doesn't match the bytes specified.");
 				}
 
 				int expectedByteSize = iLength;
@@ -608,7 +608,7 @@ namespace ClassicService
 				// Verify
 				if (iLength != lenDstFileExpected)
 				{
-					throw new ServerException(400, "Bytes received doesn't match the bytes specified.");
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED, "Bytes received doesn't match the bytes specified.");
 				}
 
 				byte[] plainBlocks = new byte[NORMAL_BUFFER_SIZE];
@@ -640,7 +640,7 @@ namespace ClassicService
 				if (bytesToReceive == 0)
 					return new FileStream(fileName, FileMode.Open, FileAccess.Read);
 				else
-					throw new ServerException(400, "Bytes received doesn't match the bytes specified.");
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED, "Bytes received doesn't match the bytes specified.");
 			}
 			catch (System.Exception e)
 			{

@@ -467,7 +467,7 @@ namespace ClassicService
 			IVSSVersions pins = project.get_Versions(FLAGS_PIN_VERSIONS);
 			if (pins == null)
 			{
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 			ArrayList unpins = new ArrayList();
 			ArrayList maybePinned = new ArrayList();
@@ -490,7 +490,7 @@ namespace ClassicService
 						//expect action string in form "Pinned abc.txt to version 3"
 						string f = pin.Substring(7);
 						// If " to version" is missing, endIndex is -1 and Substring throws, which
-						// the catch turns into ServerException(400).
+						// the catch turns into ServerException(ProtocolMessage.OPERATION_FAILED).
 						int endIndex = f.IndexOf(" to version");
 						//process unpins as we encounter pins to remove from
 						//list if we find a match
@@ -528,7 +528,7 @@ namespace ClassicService
 			Log.MethodMessage("Exit PinStatus()");
 			if (bErrorOccurred)
 			{
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 			else
 			{
@@ -643,7 +643,7 @@ namespace ClassicService
 					// A stream that ends early is an error; extra data beyond origLen is ignored.
 					if (nTotalRead < origLen)
 					{
-						throw new ServerException(400,
+						throw new ServerException(ProtocolMessage.OPERATION_FAILED,
 							"Length of uncompressed file wrong.");
 					}
 				}
@@ -852,7 +852,7 @@ namespace ClassicService
 				}
 				if (nTotalRead < origLen)
 				{
-					throw new ServerException(400,
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED,
 						"Length of uncompressed file wrong.");
 				}
 				// The stream is closed in finally before the caller gets it.
