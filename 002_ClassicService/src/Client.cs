@@ -1303,11 +1303,11 @@ namespace ClassicService
 				iAddFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_EOLLF;
 			else if( messageIn.GetHeaderValue( "Mac-EOL-Marker" ) != null )
 				iAddFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_EOLCR;
-			string goodMaster = messageIn.GetHeaderValue("Mod Time");
-			if (goodMaster != null)
+			string strModTime = messageIn.GetHeaderValue("Mod Time");
+			if (strModTime != null)
 			{
 				iAddFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_TIMEMOD;
-				File.SetLastWriteTimeUtc(fileName, ServerUtil.DateTimeFromDateString(goodMaster, true));
+				File.SetLastWriteTimeUtc(fileName, ServerUtil.DateTimeFromDateString(strModTime, true));
 			}
 			
 			SourceSafeTypeLib.IVSSItem added = parent.Add( fileName, strFileDescription, iAddFlags );
@@ -2616,11 +2616,11 @@ namespace ClassicService
 				strLog = strLog.Replace("\\r", "\r");
 			
 			int iCheckinFlags = (int)( SourceSafeTypeLib.VSSFlags.VSSFLAG_USERRONO | SourceSafeTypeLib.VSSFlags.VSSFLAG_REPMERGE );
-			string goodMaster = messageIn.GetHeaderValue("Mod Time");
-			if (goodMaster != null)
+			string strModTime = messageIn.GetHeaderValue("Mod Time");
+			if (strModTime != null)
 			{
 				iCheckinFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_TIMEMOD;
-				File.SetLastWriteTimeUtc(fileName, ServerUtil.DateTimeFromDateString(goodMaster, true));
+				File.SetLastWriteTimeUtc(fileName, ServerUtil.DateTimeFromDateString(strModTime, true));
 			}
 			string strKeepCheckedOut = messageIn.GetHeaderValue( "Keep-Checked-Out" );
 			if( strKeepCheckedOut != null )
@@ -2665,24 +2665,24 @@ namespace ClassicService
 					fStream = File.OpenRead(fStream.Name);
 				}
 
-				long crapLen = fStream.Length;
+				long fileLength = fStream.Length;
 				if( useCompression )
 				{
 					// Compress the file...
-					messageOut.AddHeader( new ProtocolHeader( "Original-Size", crapLen.ToString() ) );
-					if( crapLen > BIG_FILE_SIZE )
+					messageOut.AddHeader( new ProtocolHeader( "Original-Size", fileLength.ToString() ) );
+					if( fileLength > BIG_FILE_SIZE )
 						fStream = ServerUtil.CompressBigFile( fStream );
 					else
 						fStream = ServerUtil.CompressFile( fStream );
 				}
-				crapLen = fStream.Length;
+				fileLength = fStream.Length;
 				messageOut.AddHeader( new ProtocolHeader( "Project", strParentProject ) );
 				messageOut.AddHeader( new ProtocolHeader( "File", strFile ) );
 				messageOut.AddHeader( new ProtocolHeader( "Version", item.VersionNumber.ToString() ) );
-				messageOut.AddHeader( new ProtocolHeader( "Content-Length", crapLen.ToString() ) );
+				messageOut.AddHeader( new ProtocolHeader( "Content-Length", fileLength.ToString() ) );
 				messageOut.Send( this._socket );
 
-				if( crapLen > BIG_FILE_SIZE )
+				if( fileLength > BIG_FILE_SIZE )
 					MessageBody.SendBig( this._socket, this._crypto, fStream );
 				else
 					MessageBody.Send( this._socket, this._crypto, fStream );
@@ -4124,8 +4124,8 @@ Headers
 				iGetFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_EOLLF;
 			else if( bMacEOL )
 				iGetFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_EOLCR;
-			string goodMaster = messageIn.GetHeaderValue("Mod Time");
-			if (goodMaster != null)
+			string strModTime = messageIn.GetHeaderValue("Mod Time");
+			if (strModTime != null)
 			    iGetFlags |= (int)SourceSafeTypeLib.VSSFlags.VSSFLAG_TIMEMOD;
 			try
 			{
@@ -4195,7 +4195,7 @@ Headers
 			if( !bIsDeleted )
 			{
 				int iVersionNumber = file.VersionNumber;
-				if (goodMaster != null)
+				if (strModTime != null)
 				{
 					String strDate = ServerUtil.ConvertDate(File.GetLastWriteTime(_tmpFile));
 					messageOut.AddHeader( new ProtocolHeader( "Mod Time", strDate ) );

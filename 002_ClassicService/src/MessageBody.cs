@@ -53,7 +53,7 @@ namespace ClassicService
 				// encrypt number of bytes
 				string sizeString           = bytesBodyPlain.Length.ToString();
 				int    sizeStringLength     = sizeString.Length;
-				for (int myIndexc = sizeStringLength; myIndexc < 16; ++myIndexc)
+				for (int i = sizeStringLength; i < 16; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				ms.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);
@@ -102,7 +102,7 @@ namespace ClassicService
 
 				string sizeString               = length.ToString();
 				int    sizeStringLength         = sizeString.Length;
-				for (int myIndexc = sizeStringLength; myIndexc < 16; ++myIndexc)
+				for (int i = sizeStringLength; i < 16; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				ms.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);
@@ -232,14 +232,14 @@ namespace ClassicService
 
 				// Extract the IV.
 				byte[] IV = new byte[8];
-				for (int myIndexc = 0; myIndexc < 8; ++myIndexc)
-					IV[myIndexc] = bytesIV[myIndexc];
+				for (int i = 0; i < 8; ++i)
+					IV[i] = bytesIV[i];
 
 				// Copy out the encrypted portion.
 				byte[] encBytes = new byte[16];
 				byte[] decBytes = new byte[16];
-				for (int myIndexc= 0; myIndexc < 16; ++myIndexc)
-					encBytes[myIndexc] = bytesIV[myIndexc + 8];
+				for (int i= 0; i < 16; ++i)
+					encBytes[i] = bytesIV[i + 8];
 
 				// Decrypt the number of bytes.
 				crypto.Decrypt(IV, encBytes, decBytes);
@@ -408,7 +408,7 @@ namespace ClassicService
 				// 2. Send total number of bytes
 				string sizeString = fsSrc.Length.ToString();
 				int sizeStringLength = sizeString.Length;
-				for (int myIndexc = sizeStringLength; myIndexc < 16; ++myIndexc)
+				for (int i = sizeStringLength; i < 16; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				tmp.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);

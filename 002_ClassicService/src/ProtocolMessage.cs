@@ -539,9 +539,9 @@ namespace ClassicService
                         header += " ";
                     }
 
-                    byte[] header1 = _crypto.Encrypt(challenge, header);
+                    byte[] encryptedHeader = _crypto.Encrypt(challenge, header);
 
-                    stream.Write(header1, 0, header1.Length);
+                    stream.Write(encryptedHeader, 0, encryptedHeader.Length);
                     byte[] data = _crypto.Encrypt(challenge, response);
                     stream.Write(data, 0, data.Length);
 

@@ -546,8 +546,8 @@ namespace ClassicService
 		public static FileStream CompressFile(FileStream file)
 		{
 			string fname = file.Name + ".z";
-			BufferedStream tranBis = null;
-			ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream tranOS = null;
+			BufferedStream compressedStream = null;
+			ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream deflateStream = null;
 			FileStream encFile = null;
 			try
 			{
@@ -555,24 +555,24 @@ namespace ClassicService
 				// The loop relies on Read returning data until Length bytes are read; a file that
 				// shrinks while being read would make the loop spin.
 				int len = (int)file.Length;
-				tranBis = new BufferedStream(new FileStream(fname,
+				compressedStream = new BufferedStream(new FileStream(fname,
 					FileMode.Create, FileAccess.Write));
-				tranOS = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(tranBis);
+				deflateStream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(compressedStream);
 				int read = 0;
 				file.Seek(0, System.IO.SeekOrigin.Begin);
 				while (read < len)
 				{
 					int got = file.Read(buf, 0, buf.Length);
-					tranOS.Write(buf, 0, got);
+					deflateStream.Write(buf, 0, got);
 					read += got;
 				}
-				tranOS.Flush();
+				deflateStream.Flush();
 				// Closing the deflater stream also closes the buffered stream and the file under
 				// it, so the .z file can be reopened.
-				tranOS.Close();
+				deflateStream.Close();
 
-				tranOS = null;
-				tranBis = null;
+				deflateStream = null;
+				compressedStream = null;
 				buf = null;
 				encFile = new FileStream(fname, FileMode.Open,
 					FileAccess.ReadWrite);
@@ -581,10 +581,10 @@ namespace ClassicService
 			{
 				Log.Message(System.Diagnostics.TraceLevel.Error, string.Format("CompressFile: Error compressing {0} - {1}",
 					file.Name, e.Message));
-				if (tranOS != null)
-					tranOS.Close();
-				if (tranBis != null)
-					tranBis.Close();
+				if (deflateStream != null)
+					deflateStream.Close();
+				if (compressedStream != null)
+					compressedStream.Close();
 				// If encFile is null the output is incomplete and is deleted, and the caller gets
 				// the original stream back.
 				if (encFile == null) //error completing compression - restore original
@@ -613,7 +613,7 @@ namespace ClassicService
 		public static FileStream UncompressFile(string newFileName,
 			string oldFileName, long origLen)
 		{
-			FileStream tranBis = null;
+			FileStream compressedStream = null;
 			ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream decompStream = null;
 			FileStream clearFile = null;
 			byte[] byteTemp = null;
@@ -624,8 +624,8 @@ namespace ClassicService
 				// The whole uncompressed file is held in memory, so origLen has to fit an
 				// int-sized array.
 				byteTemp = new byte[origLen];
-				tranBis = File.OpenRead(oldFileName);
-				decompStream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(tranBis);
+				compressedStream = File.OpenRead(oldFileName);
+				decompStream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(compressedStream);
 
 				if (origLen > 0)
 				{
@@ -665,8 +665,8 @@ namespace ClassicService
 			{
 				if (decompStream != null)
 					decompStream.Close();
-				if (tranBis != null)
-					tranBis.Close();
+				if (compressedStream != null)
+					compressedStream.Close();
 				if (clearFile != null)
 					clearFile.Close();
 				// The output file is deleted on any failure, even one that happens after it was
@@ -727,16 +727,16 @@ namespace ClassicService
 		public static FileStream CompressBigFile(FileStream file)
 		{
 			string fname = file.Name + ".z";
-			FileStream tranBis = null;
+			FileStream compressedStream = null;
 			ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream gzip = null;
 			FileStream encFile = null;
 			try
 			{
 				byte[] buf = new byte[8192];
-				tranBis = new FileStream(fname, FileMode.Create, FileAccess.Write);
+				compressedStream = new FileStream(fname, FileMode.Create, FileAccess.Write);
 				// Writes gzip framing, which UncompressBigFile detects through the magic number.
 				gzip = new ICSharpCode.SharpZipLib.GZip.GZipOutputStream(
-					tranBis);
+					compressedStream);
 
 				// Rewinds first so the entire file is compressed whatever the caller's position.
 				file.Seek(0, System.IO.SeekOrigin.Begin);
@@ -748,8 +748,8 @@ namespace ClassicService
 				}
 				gzip.Close();
 				gzip = null;
-				tranBis.Close();
-				tranBis = null;
+				compressedStream.Close();
+				compressedStream = null;
 
 				buf = null;
 				encFile = new FileStream(fname, FileMode.Open,
@@ -761,8 +761,8 @@ namespace ClassicService
 					file.Name, e.Message));
 				if (gzip != null)
 					gzip.Close();
-				if (tranBis != null)
-					tranBis.Close();
+				if (compressedStream != null)
+					compressedStream.Close();
 				if (encFile == null) //error completing compression - restore original
 					File.Delete(fname);
 				//restore file pointer
@@ -809,7 +809,7 @@ namespace ClassicService
 		public static FileStream UncompressBigFile(string newFileName,
 			string oldFileName, long origLen)
 		{
-			FileStream tranBis = null;
+			FileStream compressedStream = null;
 			ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream decompStream = null;
 			FileStream clearFile = null;
 			byte[] byteTemp = null;
@@ -820,17 +820,17 @@ namespace ClassicService
 			{
 				byteTemp = new byte[8192];
 
-				tranBis = File.OpenRead(oldFileName);
-				bGzipped = _is_gzipped(tranBis);
+				compressedStream = File.OpenRead(oldFileName);
+				bGzipped = _is_gzipped(compressedStream);
 				if (bGzipped)
 				{
 					decompStream = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(
-						tranBis);
+						compressedStream);
 				}
 				else
 				{
 					decompStream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(
-						tranBis);
+						compressedStream);
 				}
 
 				clearFile = File.Create(newFileName);
@@ -868,8 +868,8 @@ namespace ClassicService
 			{
 				if (decompStream != null)
 					decompStream.Close();
-				if (tranBis != null)
-					tranBis.Close();
+				if (compressedStream != null)
+					compressedStream.Close();
 				if (clearFile != null)
 					clearFile.Close();
 				if (bError) //throwing exception anyway just don't need the file
