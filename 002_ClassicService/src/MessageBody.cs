@@ -46,14 +46,14 @@ namespace ClassicService
 			{
 				MemoryStream ms = new MemoryStream(MEMORY_STREAM_SIZE);
 
-				byte[] iv = new byte[8];
-				SharedUtils.GetRandomNumber(iv, 8);
-				ms.Write(iv, 0, 8);
+				byte[] iv = new byte[Crypto.HEADER_IV_SIZE];
+				SharedUtils.GetRandomNumber(iv, Crypto.HEADER_IV_SIZE);
+				ms.Write(iv, 0, Crypto.HEADER_IV_SIZE);
 
 				// encrypt number of bytes
 				string sizeString           = bytesBodyPlain.Length.ToString();
 				int    sizeStringLength     = sizeString.Length;
-				for (int i = sizeStringLength; i < 16; ++i)
+				for (int i = sizeStringLength; i < Crypto.HEADER_LEN_SIZE; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				ms.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);
@@ -96,13 +96,13 @@ namespace ClassicService
 			{
 				MemoryStream ms = new MemoryStream(MEMORY_STREAM_SIZE);
 
-				byte[] iv = new byte[8];
-				SharedUtils.GetRandomNumber(iv, 8);
+				byte[] iv = new byte[Crypto.HEADER_IV_SIZE];
+				SharedUtils.GetRandomNumber(iv, Crypto.HEADER_IV_SIZE);
 				ms.Write(iv, 0, iv.Length);
 
 				string sizeString               = length.ToString();
 				int    sizeStringLength         = sizeString.Length;
-				for (int i = sizeStringLength; i < 16; ++i)
+				for (int i = sizeStringLength; i < Crypto.HEADER_LEN_SIZE; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				ms.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);
@@ -128,15 +128,15 @@ namespace ClassicService
 					int shortReceivedBytes = receivedBytes;
 					if (shortReceivedBytes < NORMAL_BUFFER_SIZE)
 					{
-						if (shortReceivedBytes < 8)
+						if (shortReceivedBytes < Crypto.BLOCK_SIZE)
 						{
-							shortReceivedBytes += 8 - shortReceivedBytes;
+							shortReceivedBytes += Crypto.BLOCK_SIZE - shortReceivedBytes;
 						}
 						else
 						{
-							int rem = shortReceivedBytes % 8;
+							int rem = shortReceivedBytes % Crypto.BLOCK_SIZE;
 							if (rem > 0)
-								shortReceivedBytes += 8 - rem;
+								shortReceivedBytes += Crypto.BLOCK_SIZE - rem;
 						}
 					}
 
@@ -221,25 +221,25 @@ namespace ClassicService
 				// 8bytes - Initial Vector
 				// 16bytes - (numBytes encrypted with the given IV)
 				recCount = 0;
-				byte[] bytesIV = new byte[24];
-				while (recCount < 24)
+				byte[] bytesIV = new byte[Crypto.HEADER_SIZE];
+				while (recCount < Crypto.HEADER_SIZE)
 				{
-					int iBytes = socket.Receive(bytesIV, recCount, 24 - recCount, SocketFlags.None);
+					int iBytes = socket.Receive(bytesIV, recCount, Crypto.HEADER_SIZE - recCount, SocketFlags.None);
 					if (iBytes <= 0)
 						throw new ServerException(ServerException.CONNECTION_CLOSED, "Socket error. Returned -1");
 					recCount += iBytes;
 				}
 
 				// Extract the IV.
-				byte[] IV = new byte[8];
-				for (int i = 0; i < 8; ++i)
+				byte[] IV = new byte[Crypto.HEADER_IV_SIZE];
+				for (int i = 0; i < Crypto.HEADER_IV_SIZE; ++i)
 					IV[i] = bytesIV[i];
 
 				// Copy out the encrypted portion.
-				byte[] encBytes = new byte[16];
-				byte[] decBytes = new byte[16];
-				for (int i= 0; i < 16; ++i)
-					encBytes[i] = bytesIV[i + 8];
+				byte[] encBytes = new byte[Crypto.HEADER_LEN_SIZE];
+				byte[] decBytes = new byte[Crypto.HEADER_LEN_SIZE];
+				for (int i= 0; i < Crypto.HEADER_LEN_SIZE; ++i)
+					encBytes[i] = bytesIV[i + Crypto.HEADER_IV_SIZE];
 
 				// Decrypt the number of bytes.
 				crypto.Decrypt(IV, encBytes, decBytes);
@@ -260,15 +260,15 @@ namespace ClassicService
 				}
 
 				int expectedByteSize = iLength;
-				if (expectedByteSize < 8)
+				if (expectedByteSize < Crypto.BLOCK_SIZE)
 				{
-					expectedByteSize = 8;
+					expectedByteSize = Crypto.BLOCK_SIZE;
 				}
 				else
 				{
-					int rem = expectedByteSize % 8;
+					int rem = expectedByteSize % Crypto.BLOCK_SIZE;
 					if (rem > 0)
-						expectedByteSize += 8 - rem;
+						expectedByteSize += Crypto.BLOCK_SIZE - rem;
 				}
 
 				// Start loop
@@ -401,14 +401,14 @@ namespace ClassicService
 				BufferedStream tmp = new BufferedStream(fsTemp);
 
 				// 1. Send CBC Initial Vector
-				byte[] iv = new byte[8];
-				SharedUtils.GetRandomNumber(iv, 8);
+				byte[] iv = new byte[Crypto.HEADER_IV_SIZE];
+				SharedUtils.GetRandomNumber(iv, Crypto.HEADER_IV_SIZE);
 				tmp.Write(iv, 0, iv.Length);
 
 				// 2. Send total number of bytes
 				string sizeString = fsSrc.Length.ToString();
 				int sizeStringLength = sizeString.Length;
-				for (int i = sizeStringLength; i < 16; ++i)
+				for (int i = sizeStringLength; i < Crypto.HEADER_LEN_SIZE; ++i)
 					sizeString += " ";
 				byte[] sizeStringEncrypted = crypto.Encrypt(iv, sizeString);
 				tmp.Write(sizeStringEncrypted, 0, sizeStringEncrypted.Length);
@@ -428,15 +428,15 @@ namespace ClassicService
 					int shortReceivedBytes = bytesRead;
 					if (shortReceivedBytes < NORMAL_BUFFER_SIZE)
 					{
-						if (shortReceivedBytes < 8)
+						if (shortReceivedBytes < Crypto.BLOCK_SIZE)
 						{
-							shortReceivedBytes += 8 - shortReceivedBytes;
+							shortReceivedBytes += Crypto.BLOCK_SIZE - shortReceivedBytes;
 						}
 						else
 						{
-							int rem = shortReceivedBytes % 8;
+							int rem = shortReceivedBytes % Crypto.BLOCK_SIZE;
 							if (rem > 0)
-								shortReceivedBytes += 8 - rem;
+								shortReceivedBytes += Crypto.BLOCK_SIZE - rem;
 						}
 					}
 
@@ -577,7 +577,7 @@ namespace ClassicService
 			if (fsSrc == null || fsSrc.CanRead == false)
 				return null;
 
-			if (fsSrc.Length < 24)
+			if (fsSrc.Length < Crypto.HEADER_SIZE)
 				return null;
 
 			FileStream fsTarget = null;
@@ -590,12 +590,12 @@ namespace ClassicService
 				fsTarget = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
 				BufferedStream tgt = new BufferedStream(fsTarget, BIG_DISK_BUFFER_SIZE);
 
-				byte[] bytesIV = new byte[8];
-				byte[] encBytes = new byte[16];
-				byte[] decBytes = new byte[16];
+				byte[] bytesIV = new byte[Crypto.HEADER_IV_SIZE];
+				byte[] encBytes = new byte[Crypto.HEADER_LEN_SIZE];
+				byte[] decBytes = new byte[Crypto.HEADER_LEN_SIZE];
 
-				src.Read(bytesIV, 0, 8);
-				src.Read(encBytes, 0, 16);
+				src.Read(bytesIV, 0, Crypto.HEADER_IV_SIZE);
+				src.Read(encBytes, 0, Crypto.HEADER_LEN_SIZE);
 
 				crypto.Decrypt(bytesIV, encBytes, decBytes);
 
@@ -675,17 +675,17 @@ namespace ClassicService
 				// Also adjust for padding of 8 byte block algorithm. There can also be some padding
 				// at the end to make the numbers work.
 				long lenEncDstFile = numBytesBody;
-				if (lenEncDstFile < 8)
+				if (lenEncDstFile < Crypto.BLOCK_SIZE)
 				{
-					lenEncDstFile = 8;
+					lenEncDstFile = Crypto.BLOCK_SIZE;
 				}
 				else
 				{
-					long rem = lenEncDstFile % 8;
+					long rem = lenEncDstFile % Crypto.BLOCK_SIZE;
 					if (rem > 0)
-						lenEncDstFile += 8 - rem;
+						lenEncDstFile += Crypto.BLOCK_SIZE - rem;
 				}
-				lenEncDstFile += 24;
+				lenEncDstFile += Crypto.HEADER_SIZE;
 
 				// Receive an encrypted file onto the local disk
 				string strTempEncFileName = fileName + ".dec";

@@ -172,11 +172,11 @@ namespace ClassicService
             {
                 // receive the 8 byte challenge and the 16 byte encrypted length
                 bytesRead = 0;
-                byte[] cryptoBuffer = new byte[24];
+                byte[] cryptoBuffer = new byte[Crypto.HEADER_SIZE];
 
-                while (bytesRead < 24)
+                while (bytesRead < Crypto.HEADER_SIZE)
                 {
-                    length = socket.Receive(cryptoBuffer, bytesRead, 24 - bytesRead, 0);
+                    length = socket.Receive(cryptoBuffer, bytesRead, Crypto.HEADER_SIZE - bytesRead, 0);
                     if (length <= 0)
                     {
                         socket.Shutdown(SocketShutdown.Both);
@@ -187,11 +187,11 @@ namespace ClassicService
                 }
 
                 // Partition up the buffered data.
-                byte[] challenge = new byte[8];
-                Array.Copy(cryptoBuffer, challenge, 8);
-                byte[] cryptoKey = new byte[16];
-                byte[] cryptoData = new byte[16];
-                Array.Copy(cryptoBuffer, 8, cryptoKey, 0, 16);
+                byte[] challenge = new byte[Crypto.HEADER_IV_SIZE];
+                Array.Copy(cryptoBuffer, challenge, Crypto.HEADER_IV_SIZE);
+                byte[] cryptoKey = new byte[Crypto.HEADER_LEN_SIZE];
+                byte[] cryptoData = new byte[Crypto.HEADER_LEN_SIZE];
+                Array.Copy(cryptoBuffer, Crypto.HEADER_IV_SIZE, cryptoKey, 0, Crypto.HEADER_LEN_SIZE);
                 crypto.Decrypt(challenge, cryptoKey, cryptoData);
 
                 // Need to remove any trailing padding.
@@ -211,22 +211,22 @@ namespace ClassicService
                 {
                     throw new ServerException(INVALID_KEY, e.Message);
                 }
-                if (intData < 0 || intData > Int32.MaxValue - 8)
+                if (intData < 0 || intData > Int32.MaxValue - Crypto.BLOCK_SIZE)
                 {
                     throw new ServerException(INVALID_KEY, "Invalid message length: " + intData);
                 }
 
                 // round the length up to a multiple of 8
                 int n = intData;
-                if (n < 8)
+                if (n < Crypto.BLOCK_SIZE)
                 {
-                    n = 8;
+                    n = Crypto.BLOCK_SIZE;
                 } 
                 else 
                 {
-                    int mod = (n % 8);
+                    int mod = (n % Crypto.BLOCK_SIZE);
                     if (mod > 0)
-                        n = n + (8 - mod);
+                        n = n + (Crypto.BLOCK_SIZE - mod);
                 }
 
                 bytesRead = 0;
@@ -523,18 +523,18 @@ namespace ClassicService
                 {
                     MemoryStream stream = new MemoryStream(MEMORY_STREAM_SIZE);
 
-                    byte[] challenge = new byte [8];
+                    byte[] challenge = new byte [Crypto.HEADER_IV_SIZE];
 
-                    SharedUtils.GetRandomNumber(challenge, 8);
+                    SharedUtils.GetRandomNumber(challenge, Crypto.HEADER_IV_SIZE);
 
-                    stream.Write(challenge, 0, 8);
+                    stream.Write(challenge, 0, Crypto.HEADER_IV_SIZE);
 
                     string response = ToString();
                     string header = response.Length.ToString();
 
 
                     int headerLen = header.Length;
-                    for (int j = headerLen; j < 16; j++)
+                    for (int j = headerLen; j < Crypto.HEADER_LEN_SIZE; j++)
                     {
                         header += " ";
                     }
