@@ -96,7 +96,7 @@ namespace ClassicService
 		/// <summary>
 		/// web service proxy to talk to mantis
 		/// </summary>
-		protected global::ClassicService.DragnetService.DragnetWebService _mantisService = null;
+		protected DragnetWebService _mantisService = null;
 		private string _mantisUsername = null;
 		private string _mantisPassword = null;
 
@@ -3550,7 +3550,7 @@ Headers
 			// connect: setup web service
 			if( this._mantisService == null )
 			{
-                this._mantisService = new global::ClassicService.DragnetService.DragnetWebService();
+                this._mantisService = new DragnetWebService();
 				this._mantisService.CookieContainer = new System.Net.CookieContainer();
 				this._mantisService.Url = Server.BugTrackingURL + "/" + _mantisServiceFile;
 
@@ -3629,7 +3629,7 @@ Headers
 
 				if( result == 0 )
 				{
-					this._mantisService.DragnetAuthValue = new global::ClassicService.DragnetService.DragnetAuth();
+					this._mantisService.DragnetAuthValue = new DragnetAuth();
 					this._mantisService.DragnetAuthValue.Token = authToken;
 
 					this._mantisUsername = credUsername;
@@ -3677,13 +3677,13 @@ Headers
 			}
 
 			// get issues from mantis
-			global::ClassicService.DragnetService.MantisItemExpanded[] issues;
+			MantisItemExpanded[] issues;
 
 			this._mantisService.ListMyOpenItems( 0, true, out issues );
 			
 			StringBuilder sb = new StringBuilder();
 
-			foreach( global::ClassicService.DragnetService.MantisItemExpanded issue in issues )
+			foreach( MantisItemExpanded issue in issues )
 			{
 				sb.Append( issue.ID );
 				sb.Append( Environment.NewLine );
@@ -3770,7 +3770,7 @@ Headers
 			body = MessageBody.Receive( this._socket, contentLength, this._crypto );
 
 			// parse out the files and version numbers
-			global::ClassicService.DragnetService.MantisItemComment comment = new MantisItemComment();
+			MantisItemComment comment = new MantisItemComment();
 			comment.VaultChangeSet = new VaultChangeSet();
 			comment.VaultChangeSet.VaultChangeSetItems = new VaultChangeSetItem[ numFiles ];
 
