@@ -7,7 +7,7 @@ namespace ClassicService
 {
 	public class MantisCrypt
 	{
-		public static int EN_US = (int)(0x0409);
+		public static int EN_US = 0x0409;
 	
 		public MantisCrypt()
 		{

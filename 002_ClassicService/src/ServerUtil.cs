@@ -80,8 +80,8 @@ namespace ClassicService
 			IVSSItems children = project.get_Items(false);
 			foreach(IVSSItem child in children)
 			{
-				// Type 0 marks a project; files are skipped so only the project tree is listed.
-				if(child.Type==0)
+				// Files are skipped so only the project tree is listed.
+				if(child.Type==(int)VSSItemType.VSSITEM_PROJECT)
 				{
 					RecurseProject(child, sbProjectTree);
 				}
